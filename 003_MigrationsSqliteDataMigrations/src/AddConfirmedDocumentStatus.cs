@@ -1,6 +1,7 @@
 using System.Text.Json;
 
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.EntityFrameworkCore.Migrations;
 
@@ -17,5 +18,16 @@ namespace Migrations.Sqlite.Data.Migrations
     /// <inheritdoc />
     public partial class AddConfirmedDocumentStatus : Migration
     {
+        private static readonly Guid ConfirmedId = new("0a110000-0000-0000-0000-000000000110");
+
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            InitialMigration.InsertRow(migrationBuilder, "DocumentStatus", ConfirmedId, ("Code", "confirmed"));
+        }
+
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DeleteData("DocumentStatus", "Id", "TEXT", ConfirmedId);
+        }
     }
 }

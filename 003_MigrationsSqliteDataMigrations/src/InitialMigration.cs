@@ -3,10 +3,2121 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Shared.Data.DbContexts;
+using Shared.Data.Entities;
 
 #nullable disable
 
 namespace Migrations.Sqlite.Data.Migrations
 {
-    public partial class InitialMigration : Migration { }
+    /// <summary>
+    /// The schema as it stood before 20250401101227, and the reference rows that the code names by
+    /// id or by code.
+    /// </summary>
+    [DbContext(typeof(AppDbContext))]
+    [Migration("20250301000000_InitialMigration")]
+    public partial class InitialMigration : Migration
+    {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.CreateTable(
+                name: "ActivityStatus",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: true),
+                    Description = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ActivityStatus", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Address",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Address", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Carrier",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: true),
+                    VatNumber = table.Column<string>(type: "TEXT", nullable: true),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    Active = table.Column<bool>(type: "INTEGER", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Carrier", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Company",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Company", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Country",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Iso2 = table.Column<string>(type: "TEXT", nullable: true),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Country", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Customer",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: true),
+                    VatNumber = table.Column<string>(type: "TEXT", nullable: true),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    Active = table.Column<bool>(type: "INTEGER", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Customer", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "CustomerAddress",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    CustomerId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_CustomerAddress", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "DocumentProductionBatch",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    DocumentId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_DocumentProductionBatch", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "DocumentStatus",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: true),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_DocumentStatus", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "DocumentType",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: true),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_DocumentType", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "DocumentTypeDocumentStatusMapping",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    DocumentTypeId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    DocumentStatusId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    AlowEdit = table.Column<bool>(type: "INTEGER", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_DocumentTypeDocumentStatusMapping", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "EggDefect",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_EggDefect", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "EggGrade",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_EggGrade", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "EggGraders",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_EggGraders", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "EggGradingResults",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    EggGraderId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_EggGradingResults", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "EggProductionSystem",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_EggProductionSystem", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "EggSize",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_EggSize", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "HandlingUnit",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_HandlingUnit", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "LocationType",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    ProducesEggs = table.Column<bool>(type: "INTEGER", nullable: false),
+                    HasStock = table.Column<bool>(type: "INTEGER", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_LocationType", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "LotType",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_LotType", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "PackagingMaterialAllocation",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    DocumentId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_PackagingMaterialAllocation", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "PackSpecLevel",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    PackSpecId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_PackSpecLevel", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "PackSpecMaterial",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    PackSpecLevelId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_PackSpecMaterial", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "PackSpecOperationType",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    PackSpecId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_PackSpecOperationType", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProductionRunStatus",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProductionRunStatus", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProductionRunSupplyStatus",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProductionRunSupplyStatus", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProductionState",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProductionState", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProductPackaging",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ProductId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    GTIN = table.Column<string>(type: "TEXT", nullable: true),
+                    Quantity = table.Column<decimal>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProductPackaging", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProductSupplier",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ProductId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    SupplierId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProductSupplier", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProductType",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: true),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProductType", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "SequenceCounter",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ScopeKeyHash = table.Column<byte[]>(type: "BLOB", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_SequenceCounter", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Series",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: true),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Series", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "StockTrackingType",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_StockTrackingType", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Supplier",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: true),
+                    VatNumber = table.Column<string>(type: "TEXT", nullable: true),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    Address = table.Column<string>(type: "TEXT", nullable: true),
+                    City = table.Column<string>(type: "TEXT", nullable: true),
+                    PostalCode = table.Column<string>(type: "TEXT", nullable: true),
+                    Active = table.Column<bool>(type: "INTEGER", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Supplier", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "TerminalPrinter",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    TerminalId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    Code = table.Column<string>(type: "TEXT", nullable: true),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    SortOrder = table.Column<int>(type: "INTEGER", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_TerminalPrinter", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "TerminalScreen",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_TerminalScreen", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "TerminalState",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_TerminalState", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "TerminalTemplate",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_TerminalTemplate", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "TerminalType",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: true),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_TerminalType", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "TradeLot",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: false),
+                    ProductionDate = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    EggProducerTypeCode = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_TradeLot", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "UOM",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    Active = table.Column<bool>(type: "INTEGER", nullable: false),
+                    UomType = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_UOM", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "UOMCategory",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_UOMCategory", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "User",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Username = table.Column<string>(type: "TEXT", nullable: true),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    Email = table.Column<string>(type: "TEXT", nullable: true),
+                    PinCode = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_User", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Vehicle",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Model = table.Column<string>(type: "TEXT", nullable: true),
+                    LicensePlate = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Vehicle", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "VersionInfo",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_VersionInfo", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Location",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    ParentId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    TypeId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    CanReceiveEggs = table.Column<bool>(type: "INTEGER", nullable: false),
+                    CanStoreFinishedProducts = table.Column<bool>(type: "INTEGER", nullable: false),
+                    CanSupplyProductionComponents = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Active = table.Column<bool>(type: "INTEGER", nullable: false),
+                    IsVirtual = table.Column<bool>(type: "INTEGER", nullable: false),
+                    EggProducerCode = table.Column<string>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Location", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_Location_LocationType_TypeId",
+                        column: x => x.TypeId,
+                        principalTable: "LocationType",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "SupplierLayingHouse",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    SupplierId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_SupplierLayingHouse", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_SupplierLayingHouse_Supplier_SupplierId",
+                        column: x => x.SupplierId,
+                        principalTable: "Supplier",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "SupplierProductType",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    SupplierId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductTypeId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_SupplierProductType", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_SupplierProductType_ProductType_ProductTypeId",
+                        column: x => x.ProductTypeId,
+                        principalTable: "ProductType",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_SupplierProductType_Supplier_SupplierId",
+                        column: x => x.SupplierId,
+                        principalTable: "Supplier",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "TerminalTemplateScreen",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    TerminalTemplateId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    TerminalScreenId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_TerminalTemplateScreen", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_TerminalTemplateScreen_TerminalScreen_TerminalScreenId",
+                        column: x => x.TerminalScreenId,
+                        principalTable: "TerminalScreen",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_TerminalTemplateScreen_TerminalTemplate_TerminalTemplateId",
+                        column: x => x.TerminalTemplateId,
+                        principalTable: "TerminalTemplate",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Terminal",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: true),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    TerminalTypeId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Terminal", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_Terminal_TerminalType_TerminalTypeId",
+                        column: x => x.TerminalTypeId,
+                        principalTable: "TerminalType",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Product",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    ProductTypeId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ActivityStatusId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    EggProductionSystemId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    EggGradeId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    EggDefectId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UOMId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    DefaultPurchaseUOMId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    DefaultSalesUOMId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Product", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_Product_EggProductionSystem_EggProductionSystemId",
+                        column: x => x.EggProductionSystemId,
+                        principalTable: "EggProductionSystem",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_Product_ProductType_ProductTypeId",
+                        column: x => x.ProductTypeId,
+                        principalTable: "ProductType",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_Product_UOM_DefaultPurchaseUOMId",
+                        column: x => x.DefaultPurchaseUOMId,
+                        principalTable: "UOM",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_Product_UOM_DefaultSalesUOMId",
+                        column: x => x.DefaultSalesUOMId,
+                        principalTable: "UOM",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_Product_UOM_UOMId",
+                        column: x => x.UOMId,
+                        principalTable: "UOM",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Document",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    DocumentTypeId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    SeriesId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    DocumentStatusId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    Number = table.Column<string>(type: "TEXT", nullable: true),
+                    Barcode = table.Column<string>(type: "TEXT", nullable: true),
+                    Date = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    RelatedDocumentId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    OriginLocationId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    DestinationLocationId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    QuantityPlanned = table.Column<decimal>(type: "TEXT", nullable: false),
+                    QuantityProduced = table.Column<decimal>(type: "TEXT", nullable: false),
+                    ConcurrencyVersion = table.Column<int>(type: "INTEGER", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Document", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_Document_DocumentStatus_DocumentStatusId",
+                        column: x => x.DocumentStatusId,
+                        principalTable: "DocumentStatus",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_Document_DocumentType_DocumentTypeId",
+                        column: x => x.DocumentTypeId,
+                        principalTable: "DocumentType",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_Document_Location_DestinationLocationId",
+                        column: x => x.DestinationLocationId,
+                        principalTable: "Location",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_Document_Location_OriginLocationId",
+                        column: x => x.OriginLocationId,
+                        principalTable: "Location",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_Document_Series_SeriesId",
+                        column: x => x.SeriesId,
+                        principalTable: "Series",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProductionRun",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    EggGraderId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductionRunStatusId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    OriginLocationId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    DestinationLocationId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    PackingCenterLocationId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    StartedAt = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    FinishedAt = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProductionRun", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_ProductionRun_EggGraders_EggGraderId",
+                        column: x => x.EggGraderId,
+                        principalTable: "EggGraders",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionRun_Location_DestinationLocationId",
+                        column: x => x.DestinationLocationId,
+                        principalTable: "Location",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionRun_Location_OriginLocationId",
+                        column: x => x.OriginLocationId,
+                        principalTable: "Location",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionRun_Location_PackingCenterLocationId",
+                        column: x => x.PackingCenterLocationId,
+                        principalTable: "Location",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionRun_ProductionRunStatus_ProductionRunStatusId",
+                        column: x => x.ProductionRunStatusId,
+                        principalTable: "ProductionRunStatus",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "BOM",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Name = table.Column<string>(type: "TEXT", nullable: true),
+                    ProductId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    FreshEggQuantity = table.Column<decimal>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BOM", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_BOM_Product_ProductId",
+                        column: x => x.ProductId,
+                        principalTable: "Product",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProductEggSizeMapping",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ProductId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    EggSizeId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProductEggSizeMapping", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_ProductEggSizeMapping_EggSize_EggSizeId",
+                        column: x => x.EggSizeId,
+                        principalTable: "EggSize",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductEggSizeMapping_Product_ProductId",
+                        column: x => x.ProductId,
+                        principalTable: "Product",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProductPackagingLine",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ProductPackagingId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    Quantity = table.Column<decimal>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProductPackagingLine", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_ProductPackagingLine_ProductPackaging_ProductPackagingId",
+                        column: x => x.ProductPackagingId,
+                        principalTable: "ProductPackaging",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductPackagingLine_Product_ProductId",
+                        column: x => x.ProductId,
+                        principalTable: "Product",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProductUom",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ProductId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UOMId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    Factor = table.Column<decimal>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProductUom", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_ProductUom_Product_ProductId",
+                        column: x => x.ProductId,
+                        principalTable: "Product",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductUom_UOM_UOMId",
+                        column: x => x.UOMId,
+                        principalTable: "UOM",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProductionBatch",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ProductionRunId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    SeriesId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    PackingCenterLocationId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    EggProductionSystemId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductionBatchDocumentId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    BatchCode = table.Column<string>(type: "TEXT", nullable: true),
+                    TradeLotCode = table.Column<string>(type: "TEXT", nullable: true),
+                    LotSequenceNumber = table.Column<int>(type: "INTEGER", nullable: true),
+                    EggProducerCode = table.Column<string>(type: "TEXT", nullable: true),
+                    ProductionDate = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    LayDate = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    BestBeforeDate = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    IsAwaitingConfirmation = table.Column<bool>(type: "INTEGER", nullable: false),
+                    FinishedGoodsConfirmed = table.Column<bool>(type: "INTEGER", nullable: false),
+                    ByproductsConfirmed = table.Column<bool>(type: "INTEGER", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProductionBatch", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_ProductionBatch_Document_ProductionBatchDocumentId",
+                        column: x => x.ProductionBatchDocumentId,
+                        principalTable: "Document",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionBatch_EggProductionSystem_EggProductionSystemId",
+                        column: x => x.EggProductionSystemId,
+                        principalTable: "EggProductionSystem",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionBatch_Location_PackingCenterLocationId",
+                        column: x => x.PackingCenterLocationId,
+                        principalTable: "Location",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionBatch_ProductionRun_ProductionRunId",
+                        column: x => x.ProductionRunId,
+                        principalTable: "ProductionRun",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionBatch_Series_SeriesId",
+                        column: x => x.SeriesId,
+                        principalTable: "Series",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "BOMLine",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    BOMId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductQuantity = table.Column<decimal>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BOMLine", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_BOMLine_BOM_BOMId",
+                        column: x => x.BOMId,
+                        principalTable: "BOM",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_BOMLine_Product_ProductId",
+                        column: x => x.ProductId,
+                        principalTable: "Product",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "DocumentLine",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    DocumentId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    DocumentLineType = table.Column<int>(type: "INTEGER", nullable: false),
+                    ProductId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    BOMId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductPackagingId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UOMId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UOMFactor = table.Column<decimal>(type: "TEXT", nullable: false),
+                    OrderedQuantity = table.Column<decimal>(type: "TEXT", nullable: false),
+                    Quantity = table.Column<decimal>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_DocumentLine", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_DocumentLine_BOM_BOMId",
+                        column: x => x.BOMId,
+                        principalTable: "BOM",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_DocumentLine_Document_DocumentId",
+                        column: x => x.DocumentId,
+                        principalTable: "Document",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_DocumentLine_ProductPackaging_ProductPackagingId",
+                        column: x => x.ProductPackagingId,
+                        principalTable: "ProductPackaging",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_DocumentLine_Product_ProductId",
+                        column: x => x.ProductId,
+                        principalTable: "Product",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_DocumentLine_UOM_UOMId",
+                        column: x => x.UOMId,
+                        principalTable: "UOM",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProductionRunProduct",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ProductionRunId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductionOrderDocumentId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    BOMId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductPackagingId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductionStateId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    Lanes = table.Column<string>(type: "TEXT", nullable: false),
+                    Quantity = table.Column<decimal>(type: "TEXT", nullable: false),
+                    ReportedQuantity = table.Column<decimal>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProductionRunProduct", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_ProductionRunProduct_BOM_BOMId",
+                        column: x => x.BOMId,
+                        principalTable: "BOM",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionRunProduct_Document_ProductionOrderDocumentId",
+                        column: x => x.ProductionOrderDocumentId,
+                        principalTable: "Document",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionRunProduct_ProductPackaging_ProductPackagingId",
+                        column: x => x.ProductPackagingId,
+                        principalTable: "ProductPackaging",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionRunProduct_Product_ProductId",
+                        column: x => x.ProductId,
+                        principalTable: "Product",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionRunProduct_ProductionRun_ProductionRunId",
+                        column: x => x.ProductionRunId,
+                        principalTable: "ProductionRun",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionRunProduct_ProductionState_ProductionStateId",
+                        column: x => x.ProductionStateId,
+                        principalTable: "ProductionState",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Lot",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: false),
+                    EggProducerCode = table.Column<string>(type: "TEXT", nullable: true),
+                    LotTypeId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    SeriesId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    PackingCenterLocationId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductionDate = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    SequenceNumber = table.Column<int>(type: "INTEGER", nullable: true),
+                    TradeLotId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    LayDate = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    BestBeforeDate = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    EggProductionSystemId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductionBatchId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Lot", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_Lot_EggProductionSystem_EggProductionSystemId",
+                        column: x => x.EggProductionSystemId,
+                        principalTable: "EggProductionSystem",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_Lot_Location_PackingCenterLocationId",
+                        column: x => x.PackingCenterLocationId,
+                        principalTable: "Location",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_Lot_LotType_LotTypeId",
+                        column: x => x.LotTypeId,
+                        principalTable: "LotType",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_Lot_Product_ProductId",
+                        column: x => x.ProductId,
+                        principalTable: "Product",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_Lot_ProductionBatch_ProductionBatchId",
+                        column: x => x.ProductionBatchId,
+                        principalTable: "ProductionBatch",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_Lot_Series_SeriesId",
+                        column: x => x.SeriesId,
+                        principalTable: "Series",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_Lot_TradeLot_TradeLotId",
+                        column: x => x.TradeLotId,
+                        principalTable: "TradeLot",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProductionRunProductBatch",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ProductionRunProductId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductionBatchId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    Quantity = table.Column<decimal>(type: "TEXT", nullable: false),
+                    ReportedQuantity = table.Column<decimal>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProductionRunProductBatch", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_ProductionRunProductBatch_ProductionBatch_ProductionBatchId",
+                        column: x => x.ProductionBatchId,
+                        principalTable: "ProductionBatch",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionRunProductBatch_ProductionRunProduct_ProductionRunProductId",
+                        column: x => x.ProductionRunProductId,
+                        principalTable: "ProductionRunProduct",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "DocumentLineAllocation",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    DocumentId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    DocumentLineId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UOMId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UOMFactor = table.Column<decimal>(type: "TEXT", nullable: false),
+                    Quantity = table.Column<decimal>(type: "TEXT", nullable: false),
+                    LotId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    OutputLotId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    OriginHandlingUnitId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    OriginLocationId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    DestinationLocationId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductionBatchId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    EggSizeId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_DocumentLineAllocation", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_DocumentLineAllocation_DocumentLine_DocumentLineId",
+                        column: x => x.DocumentLineId,
+                        principalTable: "DocumentLine",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_DocumentLineAllocation_EggSize_EggSizeId",
+                        column: x => x.EggSizeId,
+                        principalTable: "EggSize",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_DocumentLineAllocation_HandlingUnit_OriginHandlingUnitId",
+                        column: x => x.OriginHandlingUnitId,
+                        principalTable: "HandlingUnit",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_DocumentLineAllocation_Location_DestinationLocationId",
+                        column: x => x.DestinationLocationId,
+                        principalTable: "Location",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_DocumentLineAllocation_Location_OriginLocationId",
+                        column: x => x.OriginLocationId,
+                        principalTable: "Location",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_DocumentLineAllocation_Lot_LotId",
+                        column: x => x.LotId,
+                        principalTable: "Lot",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_DocumentLineAllocation_Lot_OutputLotId",
+                        column: x => x.OutputLotId,
+                        principalTable: "Lot",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_DocumentLineAllocation_Product_ProductId",
+                        column: x => x.ProductId,
+                        principalTable: "Product",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_DocumentLineAllocation_ProductionBatch_ProductionBatchId",
+                        column: x => x.ProductionBatchId,
+                        principalTable: "ProductionBatch",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_DocumentLineAllocation_UOM_UOMId",
+                        column: x => x.UOMId,
+                        principalTable: "UOM",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProductionRunSupply",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ProductionRunId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    Position = table.Column<int>(type: "INTEGER", nullable: false),
+                    Zones = table.Column<string>(type: "TEXT", nullable: false),
+                    InfeedTypeCode = table.Column<int>(type: "INTEGER", nullable: true),
+                    EggProductionSystemId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    PavillionId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    SupplierId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    LotId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductionRunSupplyStatusId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProductionRunSupply", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_ProductionRunSupply_EggProductionSystem_EggProductionSystemId",
+                        column: x => x.EggProductionSystemId,
+                        principalTable: "EggProductionSystem",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionRunSupply_Location_PavillionId",
+                        column: x => x.PavillionId,
+                        principalTable: "Location",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionRunSupply_Lot_LotId",
+                        column: x => x.LotId,
+                        principalTable: "Lot",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionRunSupply_ProductionRunSupplyStatus_ProductionRunSupplyStatusId",
+                        column: x => x.ProductionRunSupplyStatusId,
+                        principalTable: "ProductionRunSupplyStatus",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionRunSupply_ProductionRun_ProductionRunId",
+                        column: x => x.ProductionRunId,
+                        principalTable: "ProductionRun",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionRunSupply_Supplier_SupplierId",
+                        column: x => x.SupplierId,
+                        principalTable: "Supplier",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "StockLevel",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ProductId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    LotId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    HandlingUnitId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    LocationId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    Quantity = table.Column<decimal>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_StockLevel", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_StockLevel_HandlingUnit_HandlingUnitId",
+                        column: x => x.HandlingUnitId,
+                        principalTable: "HandlingUnit",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_StockLevel_Location_LocationId",
+                        column: x => x.LocationId,
+                        principalTable: "Location",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_StockLevel_Lot_LotId",
+                        column: x => x.LotId,
+                        principalTable: "Lot",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_StockLevel_Product_ProductId",
+                        column: x => x.ProductId,
+                        principalTable: "Product",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProductionRunSupplyBatch",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ProductionRunSupplyId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    ProductionBatchId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    CreatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsConfirmed = table.Column<bool>(type: "INTEGER", nullable: false),
+                    CrackedQuantity = table.Column<decimal>(type: "TEXT", nullable: false),
+                    DirtyQuantity = table.Column<decimal>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsDeleted = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProductionRunSupplyBatch", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_ProductionRunSupplyBatch_ProductionBatch_ProductionBatchId",
+                        column: x => x.ProductionBatchId,
+                        principalTable: "ProductionBatch",
+                        principalColumn: "Id");
+                    table.ForeignKey(
+                        name: "FK_ProductionRunSupplyBatch_ProductionRunSupply_ProductionRunSupplyId",
+                        column: x => x.ProductionRunSupplyId,
+                        principalTable: "ProductionRunSupply",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BOM_ProductId",
+                table: "BOM",
+                column: "ProductId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BOMLine_BOMId",
+                table: "BOMLine",
+                column: "BOMId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BOMLine_ProductId",
+                table: "BOMLine",
+                column: "ProductId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Document_DestinationLocationId",
+                table: "Document",
+                column: "DestinationLocationId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Document_DocumentStatusId",
+                table: "Document",
+                column: "DocumentStatusId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Document_DocumentTypeId",
+                table: "Document",
+                column: "DocumentTypeId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Document_OriginLocationId",
+                table: "Document",
+                column: "OriginLocationId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Document_SeriesId",
+                table: "Document",
+                column: "SeriesId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DocumentLine_BOMId",
+                table: "DocumentLine",
+                column: "BOMId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DocumentLine_DocumentId",
+                table: "DocumentLine",
+                column: "DocumentId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DocumentLine_ProductId",
+                table: "DocumentLine",
+                column: "ProductId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DocumentLine_ProductPackagingId",
+                table: "DocumentLine",
+                column: "ProductPackagingId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DocumentLine_UOMId",
+                table: "DocumentLine",
+                column: "UOMId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DocumentLineAllocation_DestinationLocationId",
+                table: "DocumentLineAllocation",
+                column: "DestinationLocationId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DocumentLineAllocation_DocumentLineId",
+                table: "DocumentLineAllocation",
+                column: "DocumentLineId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DocumentLineAllocation_EggSizeId",
+                table: "DocumentLineAllocation",
+                column: "EggSizeId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DocumentLineAllocation_LotId",
+                table: "DocumentLineAllocation",
+                column: "LotId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DocumentLineAllocation_OriginHandlingUnitId",
+                table: "DocumentLineAllocation",
+                column: "OriginHandlingUnitId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DocumentLineAllocation_OriginLocationId",
+                table: "DocumentLineAllocation",
+                column: "OriginLocationId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DocumentLineAllocation_OutputLotId",
+                table: "DocumentLineAllocation",
+                column: "OutputLotId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DocumentLineAllocation_ProductId",
+                table: "DocumentLineAllocation",
+                column: "ProductId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DocumentLineAllocation_ProductionBatchId",
+                table: "DocumentLineAllocation",
+                column: "ProductionBatchId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_DocumentLineAllocation_UOMId",
+                table: "DocumentLineAllocation",
+                column: "UOMId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Location_TypeId",
+                table: "Location",
+                column: "TypeId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Lot_EggProductionSystemId",
+                table: "Lot",
+                column: "EggProductionSystemId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Lot_LotTypeId",
+                table: "Lot",
+                column: "LotTypeId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Lot_PackingCenterLocationId",
+                table: "Lot",
+                column: "PackingCenterLocationId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Lot_ProductId",
+                table: "Lot",
+                column: "ProductId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Lot_ProductionBatchId",
+                table: "Lot",
+                column: "ProductionBatchId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Lot_SeriesId",
+                table: "Lot",
+                column: "SeriesId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Lot_TradeLotId",
+                table: "Lot",
+                column: "TradeLotId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Product_DefaultPurchaseUOMId",
+                table: "Product",
+                column: "DefaultPurchaseUOMId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Product_DefaultSalesUOMId",
+                table: "Product",
+                column: "DefaultSalesUOMId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Product_EggProductionSystemId",
+                table: "Product",
+                column: "EggProductionSystemId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Product_ProductTypeId",
+                table: "Product",
+                column: "ProductTypeId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Product_UOMId",
+                table: "Product",
+                column: "UOMId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductEggSizeMapping_EggSizeId",
+                table: "ProductEggSizeMapping",
+                column: "EggSizeId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductEggSizeMapping_ProductId",
+                table: "ProductEggSizeMapping",
+                column: "ProductId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionBatch_EggProductionSystemId",
+                table: "ProductionBatch",
+                column: "EggProductionSystemId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionBatch_PackingCenterLocationId",
+                table: "ProductionBatch",
+                column: "PackingCenterLocationId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionBatch_ProductionBatchDocumentId",
+                table: "ProductionBatch",
+                column: "ProductionBatchDocumentId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionBatch_ProductionRunId",
+                table: "ProductionBatch",
+                column: "ProductionRunId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionBatch_SeriesId",
+                table: "ProductionBatch",
+                column: "SeriesId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRun_DestinationLocationId",
+                table: "ProductionRun",
+                column: "DestinationLocationId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRun_EggGraderId",
+                table: "ProductionRun",
+                column: "EggGraderId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRun_OriginLocationId",
+                table: "ProductionRun",
+                column: "OriginLocationId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRun_PackingCenterLocationId",
+                table: "ProductionRun",
+                column: "PackingCenterLocationId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRun_ProductionRunStatusId",
+                table: "ProductionRun",
+                column: "ProductionRunStatusId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRunProduct_BOMId",
+                table: "ProductionRunProduct",
+                column: "BOMId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRunProduct_ProductId",
+                table: "ProductionRunProduct",
+                column: "ProductId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRunProduct_ProductionOrderDocumentId",
+                table: "ProductionRunProduct",
+                column: "ProductionOrderDocumentId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRunProduct_ProductionRunId",
+                table: "ProductionRunProduct",
+                column: "ProductionRunId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRunProduct_ProductionStateId",
+                table: "ProductionRunProduct",
+                column: "ProductionStateId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRunProduct_ProductPackagingId",
+                table: "ProductionRunProduct",
+                column: "ProductPackagingId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRunProductBatch_ProductionBatchId",
+                table: "ProductionRunProductBatch",
+                column: "ProductionBatchId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRunProductBatch_ProductionRunProductId",
+                table: "ProductionRunProductBatch",
+                column: "ProductionRunProductId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRunSupply_EggProductionSystemId",
+                table: "ProductionRunSupply",
+                column: "EggProductionSystemId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRunSupply_LotId",
+                table: "ProductionRunSupply",
+                column: "LotId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRunSupply_PavillionId",
+                table: "ProductionRunSupply",
+                column: "PavillionId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRunSupply_ProductionRunId",
+                table: "ProductionRunSupply",
+                column: "ProductionRunId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRunSupply_ProductionRunSupplyStatusId",
+                table: "ProductionRunSupply",
+                column: "ProductionRunSupplyStatusId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRunSupply_SupplierId",
+                table: "ProductionRunSupply",
+                column: "SupplierId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRunSupplyBatch_ProductionBatchId",
+                table: "ProductionRunSupplyBatch",
+                column: "ProductionBatchId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductionRunSupplyBatch_ProductionRunSupplyId",
+                table: "ProductionRunSupplyBatch",
+                column: "ProductionRunSupplyId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductPackagingLine_ProductId",
+                table: "ProductPackagingLine",
+                column: "ProductId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductPackagingLine_ProductPackagingId",
+                table: "ProductPackagingLine",
+                column: "ProductPackagingId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductUom_ProductId",
+                table: "ProductUom",
+                column: "ProductId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductUom_UOMId",
+                table: "ProductUom",
+                column: "UOMId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_StockLevel_HandlingUnitId",
+                table: "StockLevel",
+                column: "HandlingUnitId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_StockLevel_LocationId",
+                table: "StockLevel",
+                column: "LocationId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_StockLevel_LotId",
+                table: "StockLevel",
+                column: "LotId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_StockLevel_ProductId",
+                table: "StockLevel",
+                column: "ProductId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_SupplierLayingHouse_SupplierId",
+                table: "SupplierLayingHouse",
+                column: "SupplierId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_SupplierProductType_ProductTypeId",
+                table: "SupplierProductType",
+                column: "ProductTypeId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_SupplierProductType_SupplierId",
+                table: "SupplierProductType",
+                column: "SupplierId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Terminal_TerminalTypeId",
+                table: "Terminal",
+                column: "TerminalTypeId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_TerminalTemplateScreen_TerminalScreenId",
+                table: "TerminalTemplateScreen",
+                column: "TerminalScreenId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_TerminalTemplateScreen_TerminalTemplateId",
+                table: "TerminalTemplateScreen",
+                column: "TerminalTemplateId");
+            InsertRow(migrationBuilder, "UOM", UOM.BaseUnitId, ("Name", "Unidade"), ("Active", true));
+            InsertRow(migrationBuilder, "Location", Location.ProductionId, ("Name", "Produção"), ("Active", true),
+                ("CanReceiveEggs", false), ("CanStoreFinishedProducts", false), ("CanSupplyProductionComponents", false), ("IsVirtual", true));
+            InsertRow(migrationBuilder, "ActivityStatus", ActivityStatus.ActiveId, ("Code", "active"));
+            InsertRow(migrationBuilder, "ProductType", ProductType.RawEggId, ("Code", "rawegg"));
+            InsertRow(migrationBuilder, "ProductType", new Guid("0a110000-0000-0000-0000-00000000010a"), ("Code", "packingmaterial"));
+            InsertRow(migrationBuilder, "LotType", LotType.RawEggId);
+            InsertRow(migrationBuilder, "LotType", LotType.FinishedProductId);
+            InsertRow(migrationBuilder, "LotType", LotType.IndustryEggId);
+            InsertRow(migrationBuilder, "EggDefect", EggDefect.DirtyId);
+            InsertRow(migrationBuilder, "EggGrade", EggGrade.AId);
+            InsertRow(migrationBuilder, "ProductionState", new Guid("0a110000-0000-0000-0000-00000000010b"), ("Code", "active"));
+            InsertRow(migrationBuilder, "ProductionRunSupplyStatus", new Guid("0a110000-0000-0000-0000-00000000010c"), ("Code", "active"));
+            InsertRow(migrationBuilder, "TerminalScreen", new Guid("0a110000-0000-0000-0000-00000000010d"), ("Name", "EggTransport"));
+        }
+
+        /// <summary>
+        /// Inserts a row with its Id, an UpdatedAt of the migration's day, IsDeleted false and the
+        /// given columns. The column types are given, since migrations carry no target model.
+        /// </summary>
+        internal static void InsertRow(MigrationBuilder migrationBuilder, string table, Guid id, params (string Column, object Value)[] values)
+        {
+            object[] row = [id, new DateTime(2025, 3, 1, 0, 0, 0, DateTimeKind.Utc), false, .. values.Select(v => v.Value)];
+            migrationBuilder.InsertData(
+                table,
+                ["Id", "UpdatedAt", "IsDeleted", .. values.Select(v => v.Column)],
+                row.Select(value => value is bool ? "INTEGER" : "TEXT").ToArray(),
+                row);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropTable(
+                name: "ActivityStatus");
+
+            migrationBuilder.DropTable(
+                name: "Address");
+
+            migrationBuilder.DropTable(
+                name: "BOMLine");
+
+            migrationBuilder.DropTable(
+                name: "Carrier");
+
+            migrationBuilder.DropTable(
+                name: "Company");
+
+            migrationBuilder.DropTable(
+                name: "Country");
+
+            migrationBuilder.DropTable(
+                name: "Customer");
+
+            migrationBuilder.DropTable(
+                name: "CustomerAddress");
+
+            migrationBuilder.DropTable(
+                name: "DocumentLineAllocation");
+
+            migrationBuilder.DropTable(
+                name: "DocumentProductionBatch");
+
+            migrationBuilder.DropTable(
+                name: "DocumentTypeDocumentStatusMapping");
+
+            migrationBuilder.DropTable(
+                name: "EggDefect");
+
+            migrationBuilder.DropTable(
+                name: "EggGrade");
+
+            migrationBuilder.DropTable(
+                name: "EggGradingResults");
+
+            migrationBuilder.DropTable(
+                name: "PackagingMaterialAllocation");
+
+            migrationBuilder.DropTable(
+                name: "PackSpecLevel");
+
+            migrationBuilder.DropTable(
+                name: "PackSpecMaterial");
+
+            migrationBuilder.DropTable(
+                name: "PackSpecOperationType");
+
+            migrationBuilder.DropTable(
+                name: "ProductEggSizeMapping");
+
+            migrationBuilder.DropTable(
+                name: "ProductionRunProductBatch");
+
+            migrationBuilder.DropTable(
+                name: "ProductionRunSupplyBatch");
+
+            migrationBuilder.DropTable(
+                name: "ProductPackagingLine");
+
+            migrationBuilder.DropTable(
+                name: "ProductSupplier");
+
+            migrationBuilder.DropTable(
+                name: "ProductUom");
+
+            migrationBuilder.DropTable(
+                name: "SequenceCounter");
+
+            migrationBuilder.DropTable(
+                name: "StockLevel");
+
+            migrationBuilder.DropTable(
+                name: "SupplierLayingHouse");
+
+            migrationBuilder.DropTable(
+                name: "SupplierProductType");
+
+            migrationBuilder.DropTable(
+                name: "Terminal");
+
+            migrationBuilder.DropTable(
+                name: "TerminalPrinter");
+
+            migrationBuilder.DropTable(
+                name: "TerminalState");
+
+            migrationBuilder.DropTable(
+                name: "TerminalTemplateScreen");
+
+            migrationBuilder.DropTable(
+                name: "UOMCategory");
+
+            migrationBuilder.DropTable(
+                name: "User");
+
+            migrationBuilder.DropTable(
+                name: "Vehicle");
+
+            migrationBuilder.DropTable(
+                name: "VersionInfo");
+
+            migrationBuilder.DropTable(
+                name: "DocumentLine");
+
+            migrationBuilder.DropTable(
+                name: "EggSize");
+
+            migrationBuilder.DropTable(
+                name: "ProductionRunProduct");
+
+            migrationBuilder.DropTable(
+                name: "ProductionRunSupply");
+
+            migrationBuilder.DropTable(
+                name: "HandlingUnit");
+
+            migrationBuilder.DropTable(
+                name: "TerminalType");
+
+            migrationBuilder.DropTable(
+                name: "TerminalScreen");
+
+            migrationBuilder.DropTable(
+                name: "TerminalTemplate");
+
+            migrationBuilder.DropTable(
+                name: "BOM");
+
+            migrationBuilder.DropTable(
+                name: "ProductPackaging");
+
+            migrationBuilder.DropTable(
+                name: "ProductionState");
+
+            migrationBuilder.DropTable(
+                name: "Lot");
+
+            migrationBuilder.DropTable(
+                name: "ProductionRunSupplyStatus");
+
+            migrationBuilder.DropTable(
+                name: "Supplier");
+
+            migrationBuilder.DropTable(
+                name: "LotType");
+
+            migrationBuilder.DropTable(
+                name: "Product");
+
+            migrationBuilder.DropTable(
+                name: "ProductionBatch");
+
+            migrationBuilder.DropTable(
+                name: "TradeLot");
+
+            migrationBuilder.DropTable(
+                name: "ProductType");
+
+            migrationBuilder.DropTable(
+                name: "StockTrackingType");
+
+            migrationBuilder.DropTable(
+                name: "UOM");
+
+            migrationBuilder.DropTable(
+                name: "Document");
+
+            migrationBuilder.DropTable(
+                name: "EggProductionSystem");
+
+            migrationBuilder.DropTable(
+                name: "ProductionRun");
+
+            migrationBuilder.DropTable(
+                name: "DocumentStatus");
+
+            migrationBuilder.DropTable(
+                name: "DocumentType");
+
+            migrationBuilder.DropTable(
+                name: "Series");
+
+            migrationBuilder.DropTable(
+                name: "EggGraders");
+
+            migrationBuilder.DropTable(
+                name: "Location");
+
+            migrationBuilder.DropTable(
+                name: "ProductionRunStatus");
+
+            migrationBuilder.DropTable(
+                name: "LocationType");
+        }
+    }
 }

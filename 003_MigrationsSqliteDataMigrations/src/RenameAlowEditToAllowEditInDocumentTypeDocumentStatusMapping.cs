@@ -8,5 +8,21 @@ namespace Migrations.Sqlite.Data.Migrations
     [DbContext(typeof(AppDbContext))]
     [Migration("20250401101227_RenameAlowEditToAllowEditInDocumentTypeDocumentStatusMapping")]
     public partial class RenameAlowEditToAllowEditInDocumentTypeDocumentStatusMapping : Migration
-    { }
+    {
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.RenameColumn(
+                name: "AlowEdit",
+                table: "DocumentTypeDocumentStatusMapping",
+                newName: "AllowEdit");
+        }
+
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.RenameColumn(
+                name: "AllowEdit",
+                table: "DocumentTypeDocumentStatusMapping",
+                newName: "AlowEdit");
+        }
+    }
 }

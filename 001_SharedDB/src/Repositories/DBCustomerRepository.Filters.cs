@@ -1,0 +1,22 @@
+using Shared.Data.Entities;
+using Shared.Data.Filters;
+
+namespace Shared.DB.Repositories
+{
+    public partial class DBCustomerRepository
+    {
+        /// <summary>
+        /// A null filter or an unset Active flag leaves the query unchanged.
+        /// </summary>
+        private IQueryable<Customer> ApplyFilters(IQueryable<Customer> query, CustomerFilter? filter)
+        {
+            if (filter != null)
+            {
+                if (filter.Active.HasValue)
+                    query = query.Where(p => p.Active == filter.Active);
+            }
+
+            return query;
+        }
+    }
+}

@@ -1,0 +1,42 @@
+using Microsoft.EntityFrameworkCore;
+using Shared.Data.DbContexts;
+using Shared.DB.Interfaces;
+using Shared.DB.Repositories;
+
+BackEndApp.Create(args).Run();
+
+/// <summary>
+/// The back end's start: the program and the tests build the host through Create.
+/// </summary>
+public static class BackEndApp
+{
+    /// <summary>
+    /// Builds the host over the given SQLite connection string (else ConnectionStrings:AppDb) and
+    /// address (else --urls), and applies every pending migration.
+    /// </summary>
+    public static WebApplication Create(string[] args, string? connectionString = null, string? url = null)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        if (url != null)
+            builder.WebHost.UseUrls(url);
+
+        connectionString ??= builder.Configuration.GetConnectionString("AppDb");
+        builder.Services.AddDbContext<AppDbContext>(options => options.UseSqlite(connectionString));
+
+        // Each DB*Repository under its own I*Repository; the rest of the entities get the generic one.
+        foreach (var type in typeof(DBBaseEntityRepository<>).Assembly.GetTypes()
+                     .Where(t => t is { IsClass: true, IsAbstract: false, IsGenericType: false } && t.Name.StartsWith("DB") && t.Name.EndsWith("Repository")))
+        {
+            foreach (var contract in type.GetInterfaces())
+                builder.Services.AddScoped(contract, type);
+        }
+        builder.Services.AddScoped(typeof(IBaseEntityRepository<>), typeof(DBBaseEntityRepository<>));
+
+        var app = builder.Build();
+
+        using (var scope = app.Services.CreateScope())
+            scope.ServiceProvider.GetRequiredService<AppDbContext>().Database.Migrate();
+
+        return app;
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Data.Entities;
+
+public class DocumentProductionBatch : BaseDbEntity
+{
+    public Guid? DocumentId { get; set; }
+}

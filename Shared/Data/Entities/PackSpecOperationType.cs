@@ -1,0 +1,6 @@
+namespace Shared.Data.Entities;
+
+public class PackSpecOperationType : BaseDbEntity
+{
+    public Guid? PackSpecId { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Data.Entities;
+
+public class PackagingMaterialAllocation : BaseDbEntity
+{
+    public Guid? DocumentId { get; set; }
+}

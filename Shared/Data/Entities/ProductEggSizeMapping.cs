@@ -1,0 +1,8 @@
+namespace Shared.Data.Entities;
+
+public class ProductEggSizeMapping : BaseDbEntity
+{
+    public Guid? ProductId { get; set; }
+    public Guid? EggSizeId { get; set; }
+    public EggSize? EggSize { get; set; }
+}

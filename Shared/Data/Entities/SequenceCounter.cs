@@ -1,0 +1,6 @@
+namespace Shared.Data.Entities;
+
+public class SequenceCounter : BaseDbEntity
+{
+    public byte[] ScopeKeyHash { get; set; } = [];
+}

@@ -1,0 +1,6 @@
+namespace Shared.Data.Entities;
+
+public class SupplierLayingHouse : BaseDbEntity
+{
+    public Guid? SupplierId { get; set; }
+}

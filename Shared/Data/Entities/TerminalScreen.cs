@@ -1,0 +1,6 @@
+namespace Shared.Data.Entities;
+
+public class TerminalScreen : BaseDbEntity
+{
+    public string? Name { get; set; }
+}

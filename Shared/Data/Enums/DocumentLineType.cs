@@ -1,0 +1,9 @@
+namespace Shared.Data.Enums;
+
+public enum DocumentLineType
+{
+    EggInput,
+    Component,
+    FinishedProduct,
+    ByProduct
+}

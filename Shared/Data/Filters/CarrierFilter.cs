@@ -1,0 +1,6 @@
+namespace Shared.Data.Filters;
+
+public class CarrierFilter : IEntityFilter
+{
+    public bool? Active { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Data.Filters;
+
+public class CustomerFilter : IEntityFilter
+{
+    public bool? Active { get; set; }
+}
