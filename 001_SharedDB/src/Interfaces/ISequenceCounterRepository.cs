@@ -11,7 +11,7 @@ public interface ISequenceCounterRepository : IBaseEntityRepository<SequenceCoun
 {
     /// <summary>
     /// Looks up the counter for a structured scope by its independent
-    /// codes-only key hash (see <see cref="SequenceCounter.KeyHash"/>). The
+    /// codes-only key hash (see <see cref="SequenceCounter.ScopeKeyHash"/>). The
     /// caller computes the hash from the canonical scope-codes bytes. Does
     /// not track.
     /// </summary>

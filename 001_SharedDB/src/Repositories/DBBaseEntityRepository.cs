@@ -639,8 +639,8 @@ public class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TEntity>
         {
             // Load existing DB entities
             // must be materialized list
+            // Tracked, so that the values set below are saved.
             var existingList = await _dbContext.Set<TEntity>()
-                .AsNoTracking()
                 .IgnoreQueryFilters()
                 .ToListAsync();
 
@@ -679,7 +679,8 @@ public class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TEntity>
                 }
             }
 
-            // Save changes in one batch
+            // Save changes in one batch; the flags set directly are detected once here.
+            _dbContext.ChangeTracker.DetectChanges();
             await _dbContext.SaveChangesAsync();
 
             return existingList;
@@ -716,7 +717,6 @@ public class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TEntity>
                 var chunkIds = chunk.Select(e => e.Id!.Value).ToList();
 
                 var existingList = await _dbContext.Set<TEntity>()
-                    .AsNoTracking()
                     .IgnoreQueryFilters()
                     .Where(e => chunkIds.Contains(e.Id!.Value))
                     .ToListAsync();
@@ -746,6 +746,7 @@ public class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TEntity>
             }
 
             // 💾 Save all pending changes once
+            _dbContext.ChangeTracker.DetectChanges();
             await _dbContext.SaveChangesAsync();
 
             return entities;
