@@ -2,6 +2,10 @@ using Microsoft.EntityFrameworkCore;
 using Shared.Data.DbContexts;
 using Shared.DB.Interfaces;
 using Shared.DB.Repositories;
+using Shared.DB.Services;
+using Shared.Events;
+using Shared.Events.Interfaces;
+using Shared.Interfaces;
 
 BackEndApp.Create(args).Run();
 
@@ -31,6 +35,10 @@ public static class BackEndApp
                 builder.Services.AddScoped(contract, type);
         }
         builder.Services.AddScoped(typeof(IBaseEntityRepository<>), typeof(DBBaseEntityRepository<>));
+
+        builder.Services.AddSingleton<IEntityEventStore, EntityEventStore>();
+        builder.Services.AddScoped<ICustomerService, DBCustomerService>();
+        builder.Services.AddScoped<ITerminalTemplateService, TerminalTemplateService>();
 
         var app = builder.Build();
 

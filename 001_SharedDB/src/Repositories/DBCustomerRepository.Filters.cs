@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using Shared.Data.Entities;
 using Shared.Data.Filters;
 
@@ -17,6 +18,19 @@ namespace Shared.DB.Repositories
             }
 
             return query;
+        }
+
+        /// <summary>
+        /// Counts what GetPaginatedAsync pages through with the same search and filter.
+        /// </summary>
+        public async Task<int> GetCountAsync(string? search, CustomerFilter? filter)
+        {
+            IQueryable<Customer> query = _dbSet.AsNoTracking();
+
+            if (!string.IsNullOrWhiteSpace(search))
+                query = ApplySearch(query, search);
+
+            return await ApplyFilters(query, filter).CountAsync();
         }
     }
 }
