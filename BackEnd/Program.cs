@@ -37,7 +37,15 @@ public static class BackEndApp
         builder.Services.AddScoped(typeof(IBaseEntityRepository<>), typeof(DBBaseEntityRepository<>));
 
         builder.Services.AddSingleton<IEntityEventStore, EntityEventStore>();
+        builder.Services.AddSingleton<IDocumentLeaseStore, DocumentLeaseStore>();
         builder.Services.AddScoped<ICustomerService, DBCustomerService>();
+        builder.Services.AddScoped<IDocumentService, DBDocumentService>();
+        builder.Services.AddScoped<IDocumentLineService, DBDocumentLineService>();
+        builder.Services.AddScoped<IDocumentLineAllocationService, DBDocumentLineAllocationService>();
+        builder.Services.AddScoped<IDocumentStatusService, DBDocumentStatusService>();
+        builder.Services.AddScoped<IDocumentTypeService, DBDocumentTypeService>();
+        builder.Services.AddScoped<IDocumentTypeDocumentStatusMappingService, DBDocumentTypeDocumentStatusMappingService>();
+        builder.Services.AddScoped<IDiagnosticsService, DBDiagnosticsService>();
         builder.Services.AddScoped<ITerminalTemplateService, TerminalTemplateService>();
 
         var app = builder.Build();
