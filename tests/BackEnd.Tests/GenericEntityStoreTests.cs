@@ -6,8 +6,8 @@ using Shared.DB.Interfaces;
 namespace BackEnd.Tests;
 
 /// <summary>
-/// DBBaseEntityRepository through the program's container: Document has no repository of its own,
-/// so IBaseEntityRepository&lt;Document&gt; is the generic store.
+/// DBBaseEntityRepository through the program's container: Document's repository adds nothing to
+/// these operations but its default order by Date.
 /// </summary>
 public class GenericEntityStoreTests(BackEndHost host) : IClassFixture<BackEndHost>
 {
@@ -31,12 +31,12 @@ public class GenericEntityStoreTests(BackEndHost host) : IClassFixture<BackEndHo
         Assert.Equal("Unidade", Assert.Single(found.ProductUoms!).UOM!.Name);
         Assert.Null(await products.FindByIdAsync(Guid.NewGuid(), ["ProductType"]));
 
-        // Add many, by ids, count, list and page in the default (Id) order.
+        // Add many, by ids, count, list and page in the default order.
         var added = await documents.AddManyAsync([
             new Document { Number = "A", Date = new DateTime(2025, 1, 1) },
             new Document { Number = "B", Date = new DateTime(2025, 1, 2) },
             new Document { Number = "C", Date = new DateTime(2025, 1, 3) }]);
-        var ids = added.Select(d => d.Id!.Value).OrderBy(id => id).ToList();
+        var ids = added.Select(d => d.Id!.Value).ToList();
         Assert.Equal(3, (await documents.GetByIdsAsync(ids)).Count);
         Assert.Equal(3, await documents.GetCountAsync());
         Assert.Equal(ids, (await documents.GetAllAsync()).Select(d => d.Id!.Value));
