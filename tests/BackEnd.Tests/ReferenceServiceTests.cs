@@ -50,12 +50,10 @@ public class ReferenceServiceTests(BackEndHost host) : IClassFixture<BackEndHost
     {
         var log = new LogCapture();
         host.App.Services.GetRequiredService<ILoggerFactory>().AddProvider(log);
-        var trace = new PerfTrace("OpenDocument");
-        trace.Step("load");
-        trace.Step("render");
+        var trace = new PerfTrace.PerfTraceResult { Name = "OpenDocument", TotalMilliseconds = 12, Steps = [new("load", 5), new("render", 7)] };
 
         await using var scope = host.Scope();
-        await BackEndHost.Get<IDiagnosticsService>(scope).LogPerfTraceAsync(trace.Finish());
+        await BackEndHost.Get<IDiagnosticsService>(scope).LogPerfTraceAsync(trace);
 
         var line = Assert.Single(log.Messages, m => m.Contains("OpenDocument"));
         Assert.Contains("load", line);

@@ -1,31 +1,15 @@
-using System.Diagnostics;
-
 namespace Shared.Common.Diagnostics;
 
 /// <summary>
-/// Times a named operation step by step: each Step records the time since the previous one, and
-/// Finish gives the result with the total time.
+/// A timed operation of a client, as it reaches the back end.
 /// </summary>
-public class PerfTrace(string name)
+public class PerfTrace
 {
-    private readonly Stopwatch _stopwatch = Stopwatch.StartNew();
-    private readonly List<PerfTraceStep> _steps = [];
-    private double _lastStepAt;
-
-    public void Step(string stepName)
-    {
-        var now = _stopwatch.Elapsed.TotalMilliseconds;
-        _steps.Add(new PerfTraceStep(stepName, now - _lastStepAt));
-        _lastStepAt = now;
-    }
-
-    public PerfTraceResult Finish()
-    {
-        return new PerfTraceResult { Name = name, TotalMilliseconds = _stopwatch.Elapsed.TotalMilliseconds, Steps = [.. _steps] };
-    }
-
     public record PerfTraceStep(string Name, double Milliseconds);
 
+    /// <summary>
+    /// The trace's name, its total time and its named steps.
+    /// </summary>
     public class PerfTraceResult
     {
         public string Name { get; set; } = string.Empty;
