@@ -1,0 +1,8 @@
+namespace Shared.Data.Exceptions;
+
+public class ProductionBatchDocumentNotFoundException : Exception
+{
+    public ProductionBatchDocumentNotFoundException() { }
+
+    public ProductionBatchDocumentNotFoundException(string message) : base(message) { }
+}

@@ -1,0 +1,8 @@
+namespace Shared.Data.Exceptions;
+
+public class ProductionRunProductNotFoundException : Exception
+{
+    public ProductionRunProductNotFoundException() { }
+
+    public ProductionRunProductNotFoundException(string message) : base(message) { }
+}
