@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Shared.Common.Services;
 using Shared.Data.DbContexts;
 using Shared.DB.Interfaces;
 using Shared.DB.Repositories;
@@ -47,6 +48,14 @@ public static class BackEndApp
         builder.Services.AddScoped<IDocumentTypeDocumentStatusMappingService, DBDocumentTypeDocumentStatusMappingService>();
         builder.Services.AddScoped<IDiagnosticsService, DBDiagnosticsService>();
         builder.Services.AddScoped<ITerminalTemplateService, TerminalTemplateService>();
+        builder.Services.AddScoped<ILocationService, DBLocationService>();
+        builder.Services.AddScoped<ILotService, DBLotService>();
+        builder.Services.AddScoped<ILotTypeService, DBLotTypeService>();
+        builder.Services.AddScoped<IProductService, DBProductService>();
+        builder.Services.AddScoped<ITradeLotService, DBTradeLotService>();
+        builder.Services.AddScoped<IUOMService, DBUOMService>();
+        builder.Services.AddScoped<ProductionReplenishmentService>();
+        builder.Services.AddScoped<IProductionRunService, DBProductionRunService>();
 
         var app = builder.Build();
 

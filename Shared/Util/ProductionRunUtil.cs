@@ -32,6 +32,7 @@ public static class ProductionRunUtil
         "ProductionRunProducts.ProductionRunProductBatches.ProductionBatch",
         "ProductionRunSupplies",
         "ProductionRunSupplies.ProductionRunSupplyStatus",
+        "ProductionRunSupplies.ProductionRunSupplyBatches",
         "ProductionRunSupplies.Pavillion",
         "ProductionRunSupplies.EggProductionSystem",
         "ProductionRunSupplies.Lot",

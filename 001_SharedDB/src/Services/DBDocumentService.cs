@@ -160,7 +160,10 @@ public class DBDocumentService : DBBaseEntityService<Document>, IDocumentService
     /// </summary>
     private async Task<Document> _saveDocumentAsync(Document document)
     {
-        using var transaction = await _dbContext.Database.BeginTransactionAsync();
+        // A transaction that the caller has begun, as a production run's, is joined instead.
+        using var transaction = _dbContext.Database.CurrentTransaction == null
+            ? await _dbContext.Database.BeginTransactionAsync()
+            : null;
 
         try
         {
@@ -202,11 +205,13 @@ public class DBDocumentService : DBBaseEntityService<Document>, IDocumentService
                 }
             }
 
-            await transaction.CommitAsync();
+            if (transaction != null)
+                await transaction.CommitAsync();
         }
         catch
         {
-            await transaction.RollbackAsync();
+            if (transaction != null)
+                await transaction.RollbackAsync();
             throw;
         }
 
