@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Shared.Client;
 using Shared.Common.Services;
 using Shared.Data.DbContexts;
 using Shared.DB.Interfaces;
@@ -17,7 +18,7 @@ public static class BackEndApp
 {
     /// <summary>
     /// Builds the host over the given SQLite connection string (else ConnectionStrings:AppDb) and
-    /// address (else --urls), and applies every pending migration.
+    /// address (else --urls), applies every pending migration and maps the hub at /hub.
     /// </summary>
     public static WebApplication Create(string[] args, string? connectionString = null, string? url = null)
     {
@@ -57,10 +58,16 @@ public static class BackEndApp
         builder.Services.AddScoped<ProductionReplenishmentService>();
         builder.Services.AddScoped<IProductionRunService, DBProductionRunService>();
 
+        // Whole documents with their lines and allocations go in one message.
+        builder.Services.AddSignalR(o => o.MaximumReceiveMessageSize = 16 * 1024 * 1024)
+            .AddJsonProtocol(o => HubJson.Configure(o.PayloadSerializerOptions));
+
         var app = builder.Build();
 
         using (var scope = app.Services.CreateScope())
             scope.ServiceProvider.GetRequiredService<AppDbContext>().Database.Migrate();
+
+        app.MapHub<AppHub>("/hub");
 
         return app;
     }

@@ -3,15 +3,20 @@ using Shared.Events.Interfaces;
 namespace BackEnd.Tests;
 
 /// <summary>
-/// The events of one type that the program's event store hands out while this is not disposed.
+/// The events of one type that an event store (the program's, or a client's) hands out while this
+/// is not disposed.
 /// </summary>
 public sealed class RaisedEvents<TEvent> : IDisposable
 {
     private readonly IDisposable _subscription;
 
-    public RaisedEvents(BackEndHost host)
+    public RaisedEvents(BackEndHost host) : this(host.App.Services.GetRequiredService<IEntityEventStore>())
     {
-        _subscription = host.App.Services.GetRequiredService<IEntityEventStore>().Subscribe<TEvent>(entityEvent =>
+    }
+
+    public RaisedEvents(IEntityEventStore store)
+    {
+        _subscription = store.Subscribe<TEvent>(entityEvent =>
         {
             lock (Items)
                 Items.Add(entityEvent);

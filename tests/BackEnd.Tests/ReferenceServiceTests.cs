@@ -60,7 +60,7 @@ public class ReferenceServiceTests(BackEndHost host) : IClassFixture<BackEndHost
         Assert.Contains("render", line);
     }
 
-    private sealed class LogCapture : ILoggerProvider, ILogger
+    internal sealed class LogCapture : ILoggerProvider, ILogger
     {
         public ConcurrentQueue<string> Messages { get; } = new();
 

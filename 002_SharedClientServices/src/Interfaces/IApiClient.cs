@@ -1,0 +1,6 @@
+namespace Shared.Client.Interfaces;
+
+public interface IApiClient
+{
+    IAppHub Hub { get; }
+}
