@@ -21,7 +21,7 @@ public class DBDocumentService : DBBaseEntityService<Document>, IDocumentService
     private readonly IDocumentRepository _documentRepository;
     private readonly IDocumentLineRepository _documentLineRepository;
     private readonly IDocumentLineAllocationRepository _documentLineAllocationRepository;
-    private readonly IBaseEntityRepository<DocumentStatus> _documentStatusRepository;
+    private readonly IDocumentStatusService _documentStatusService;
     private readonly ILotRepository _lotRepository;
 
     public DBDocumentService(
@@ -29,7 +29,7 @@ public class DBDocumentService : DBBaseEntityService<Document>, IDocumentService
         IDocumentRepository documentRepository,
         IDocumentLineRepository documentLineRepository,
         IDocumentLineAllocationRepository documentLineAllocationRepository,
-        IBaseEntityRepository<DocumentStatus> documentStatusRepository,
+        IDocumentStatusService documentStatusService,
         ILotRepository lotRepository,
         IEntityEventStore entityEventStore)
         : base(dbContext, documentRepository, entityEventStore)
@@ -37,7 +37,7 @@ public class DBDocumentService : DBBaseEntityService<Document>, IDocumentService
         _documentRepository = documentRepository;
         _documentLineRepository = documentLineRepository;
         _documentLineAllocationRepository = documentLineAllocationRepository;
-        _documentStatusRepository = documentStatusRepository;
+        _documentStatusService = documentStatusService;
         _lotRepository = lotRepository;
     }
 
@@ -102,7 +102,7 @@ public class DBDocumentService : DBBaseEntityService<Document>, IDocumentService
 
     public async Task<Document> SetDocumentStatusAsync(Guid documentId, string documentStatusCode)
     {
-        var documentStatus = (await _documentStatusRepository.GetAllAsync()).FirstOrDefault(s => s.Code == documentStatusCode)
+        var documentStatus = await _documentStatusService.FindByCodeAsync(documentStatusCode)
             ?? throw new InvalidOperationException($"No document status has the code '{documentStatusCode}'.");
         var document = await FindByIdAsync(documentId)
             ?? throw new InvalidOperationException("Document not found.");
