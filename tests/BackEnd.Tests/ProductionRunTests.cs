@@ -235,6 +235,59 @@ public class ProductionRunTests(BackEndHost host) : IClassFixture<BackEndHost>
         Assert.Equal((2m, 1m), (product.Quantity, product.ReportedQuantity));
     }
 
+    /// <summary>Adds to the run a copy of its supply at the position given on the zone given, from a
+    /// new pavillion (accumulator) or a new lot in stock (lot), and gives its Id.</summary>
+    private async Task<Guid> AddSupplyLikeAsync(Plant plant, int position, string zone)
+    {
+        await using var scope = host.Scope();
+        var db = BackEndHost.Get<AppDbContext>(scope);
+        var like = await db.Set<ProductionRunSupply>().Include(s => s.Lot).SingleAsync(s => s.ProductionRunId == plant.RunId && s.Position == position);
+        var supply = new ProductionRunSupply
+        {
+            ProductionRunId = plant.RunId, Position = 3, Zones = [zone], InfeedTypeCode = like.InfeedTypeCode,
+            ProductionRunSupplyStatusId = like.ProductionRunSupplyStatusId, EggProductionSystemId = like.EggProductionSystemId
+        };
+        if (like.Lot is null)
+            supply.Pavillion = new Location { Name = "Pavilhão 2", EggProducerCode = "4PT" + plant.BatchCode };
+        else
+            db.Add(new StockLevel { ProductId = like.Lot.ProductId, LocationId = (await db.Set<StockLevel>().FindAsync(plant.RawStockId))!.LocationId, Quantity = 1000,
+                Lot = supply.Lot = new Lot { Code = "RAW2" + plant.BatchCode, ProductId = like.Lot.ProductId, LotTypeId = LotType.RawEggId } });
+        db.Add(supply);
+        await db.SaveChangesAsync();
+        return (supply.LotId ?? supply.PavillionId)!.Value;
+    }
+
+    [Fact]
+    public async Task ProducingPacks_WithTwoAccumulatorsOnTheZone_SplitsTheEggsEvenlyOverAllThreeSources()
+    {
+        var plant = await MakePlantAsync();
+        await AddSupplyLikeAsync(plant, 2, "1");
+        await CallAsync(s => s.IncrementProductionRunProductQuantityByEggGraderIdAsync(plant.GraderId, plant.Gtin, false));
+
+        // 12 eggs from three sources (the stock lot and two pavillions) and two sizes: 2 each.
+        var eggs = (await LoadDocumentAsync(plant.DocumentId)).DocumentLines!.Single(l => l.DocumentLineType == DocumentLineType.EggInput);
+        Assert.Equal(12, eggs.Quantity);
+        Assert.Equal([4m, 4m, 4m], eggs.DocumentLineAllocations!.GroupBy(a => a.OriginLocationId).Select(g => g.Sum(a => a.Quantity)));
+
+        await CallAsync(s => s.IncrementProductionRunProductQuantityByEggGraderIdAsync(plant.GraderId, plant.Gtin, false));
+        eggs = (await LoadDocumentAsync(plant.DocumentId)).DocumentLines!.Single(l => l.DocumentLineType == DocumentLineType.EggInput);
+        Assert.Equal(6, eggs.DocumentLineAllocations!.Count);
+        Assert.All(eggs.DocumentLineAllocations, a => Assert.Equal(4, a.Quantity));
+    }
+
+    [Fact]
+    public async Task ProducingAPack_TakesNoRawEggsFromALotSupplyOfAnotherTrack()
+    {
+        var plant = await MakePlantAsync();
+        var otherLotId = await AddSupplyLikeAsync(plant, 1, "2");
+        await CallAsync(s => s.IncrementProductionRunProductQuantityByEggGraderIdAsync(plant.GraderId, plant.Gtin, false));
+
+        var eggs = (await LoadDocumentAsync(plant.DocumentId)).DocumentLines!.Single(l => l.DocumentLineType == DocumentLineType.EggInput);
+        Assert.Equal(4, eggs.DocumentLineAllocations!.Count);
+        Assert.All(eggs.DocumentLineAllocations, a => Assert.Equal(3, a.Quantity));
+        Assert.DoesNotContain(eggs.DocumentLineAllocations, a => a.LotId == otherLotId);
+    }
+
     [Fact]
     public async Task ProducingAPack_WithARawEggSourceOutOfStock_FailsAndChangesNothing()
     {

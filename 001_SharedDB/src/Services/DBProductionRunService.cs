@@ -1046,9 +1046,9 @@ namespace Shared.DB.Services
 
             // Quantity: Pallet Egggs * BOM RawEgg Qty / Egg Sizes
             List<ProductionReplenishmentModel> rawEggReplenishments = [.. replenishments.Where(r => r.Product.ProductType.Code == "rawegg")];
-            // This is the divisor for the raw-egg share. It starts at the replenishment count and
-            // grows by one for each matching accumulator supply. If both are zero, it stays 0 and
-            // the division below throws.
+            // This is the divisor for the raw-egg share: the replenishment count plus the matching
+            // accumulator supplies, all counted before any share is booked. If both are zero, it
+            // stays 0 and the division below throws.
             int rawEggDiv = rawEggReplenishments.Count; // Starts with the number of raw eggs used for consumption
 
             if (productionRunModel.EggGrader is null)
@@ -1075,6 +1075,7 @@ namespace Shared.DB.Services
 
             var productionRunSupplies = (productionRunModel.ProductionRunSupplies ?? [])
             .Where(s => s.ProductionRunSupplyStatus.Code == "active");
+            rawEggDiv += productionRunSupplies.Count(s => s.InfeedTypeCode is InfeedTypeCode.Accumulators && s.Zones.Select(int.Parse).Intersect(zones).Any());
 
             foreach (ProductionRunSupplyModel productionRunSupply in productionRunSupplies)
             {
@@ -1114,11 +1115,6 @@ namespace Shared.DB.Services
                     {
                         throw new Exception("Hatchery Lot Type not found.");
                     }
-                    // An accumulator supply counts as one more raw-egg source, so the per-source
-                    // share shrinks. For this to work, this loop must finish before the
-                    // replenishment loop divides by rawEggDiv.
-                    rawEggDiv += 1;
-
                     Product product = products.First();
                     // A fresh hatchery lot object is built on every scan and never saved here.
                     // Existing allocations are matched by lay date, system and producer code

@@ -14,7 +14,8 @@ public class ProductionReplenishmentService(AppDbContext dbContext)
 {
     /// <summary>
     /// For the run's active products, or only the one given: a replenishment for each raw-egg lot
-    /// that the run's active supplies bring (those not fed by accumulators), and one for each
+    /// that the run's active supplies bring (those not fed by accumulators) on a zone that meets
+    /// the grader tracks of those products' lanes, and one for each
     /// packing-material product of their BOM lines and packaging lines. Each holds the stock levels
     /// of that lot or product at the run's origin location, oldest first; those with no quantity
     /// left only when includeEmptyStockLevels.
@@ -32,8 +33,14 @@ public class ProductionReplenishmentService(AppDbContext dbContext)
         if (products.Count == 0)
             return replenishments;
 
+        var tracks = productionRun.EggGrader is null ? [] : new EggGraderModel(productionRun.EggGrader).TrackLaneMappings
+            .Where(kvp => products.Any(p => kvp.Value.Intersect(p.Lanes).Any()))
+            .Select(kvp => kvp.Key)
+            .ToList();
+
         var rawEggLots = productionRun.ProductionRunSupplies
-            .Where(s => s.ProductionRunSupplyStatus?.Code == "active" && s.InfeedTypeCode != InfeedTypeCode.Accumulators)
+            .Where(s => s.ProductionRunSupplyStatus?.Code == "active" && s.InfeedTypeCode != InfeedTypeCode.Accumulators
+                && s.Zones.Select(int.Parse).Intersect(tracks).Any())
             .Select(s => s.Lot)
             .OfType<Lot>()
             .Where(l => l.Product?.ProductType?.Code == "rawegg")
