@@ -50,6 +50,12 @@ public class ClientCustomerTests(ClientHost host) : IClassFixture<ClientHost>
         Assert.Equal(gama.Id, (await service.GetLastAsync())!.Id);
         Assert.Equal(gama.Id, (await service.GetNextAsync(beta.Id!.Value))!.Id);
         Assert.Equal(alfa.Id, (await service.GetPreviousAsync(beta.Id!.Value))!.Id);
+        // An order criterion crosses the hub, and the connection stays usable after.
+        List<OrderCriterion<Customer>> byCodeDesc = [new(c => c.Code!, SortDirection.Desc)];
+        Assert.Equal(gama.Id, (await service.GetFirstAsync(byCodeDesc))!.Id);
+        Assert.Equal(alfa.Id, (await service.GetLastAsync(byCodeDesc))!.Id);
+        Assert.Equal(alfa.Id, (await service.GetNextAsync(beta.Id!.Value, byCodeDesc))!.Id);
+        Assert.Equal(gama.Id, (await service.GetPreviousAsync(beta.Id!.Value, byCodeDesc))!.Id);
 
         // The tuple crosses as (created, updated).
         gama.Name = "Gama 2";

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.SignalR;
 using Shared.Client.Services;
+using Shared.Data.Common;
 using Shared.Data.DbContexts;
 using Shared.Data.Entities;
 using Shared.Data.Filters;
@@ -65,6 +66,11 @@ public class ClientDocumentTests(ClientHost host) : IClassFixture<ClientHost>
         Assert.Equal(related.Id, (await service.GetLastAsync(typeId, seriesId))!.Id);
         Assert.Equal(related.Id, (await service.GetNextAsync(typeId, seriesId, firstId))!.Id);
         Assert.Equal(first.Id, (await service.GetPreviousAsync(typeId, seriesId, related.Id!.Value))!.Id);
+        List<OrderCriterion<Document>> byNumberDesc = [new(d => d.Number!, SortDirection.Desc)];
+        Assert.Equal(related.Id, (await service.GetFirstAsync(typeId, seriesId, byNumberDesc))!.Id);
+        Assert.Equal(first.Id, (await service.GetLastAsync(typeId, seriesId, byNumberDesc))!.Id);
+        Assert.Equal(first.Id, (await service.GetNextAsync(typeId, seriesId, related.Id!.Value, byNumberDesc))!.Id);
+        Assert.Equal(related.Id, (await service.GetPreviousAsync(typeId, seriesId, firstId, byNumberDesc))!.Id);
         var page = await service.GetPaginatedAsync(2, 1, tag);
         Assert.Equal((2, related.Id), (page.TotalCount, Assert.Single(page.Items).Id));
         var ofSeries = await service.GetPaginatedOfTypeAndSeriesAsync(typeId, seriesId, 1, 1);
