@@ -113,6 +113,13 @@ public class GenericEntityStoreTests(BackEndHost host) : IClassFixture<BackEndHo
         Assert.Equal(["S3", "S4"], (await series.GetAllAsync()).Select(s => s.Code).Order());
         Assert.Equal("S1d", (await series.GetAllAsync(includeDeleted: true)).Single(s => s.Id == kept.Id).Code);
         Assert.True((await series.GetAllAsync(includeDeleted: true)).Single(s => s.Id == dropped.Id).IsDeleted);
+
+        // A soft-deleted row is still found: a newer copy restores it, and add or update updates it.
+        await series.SyncAsync(new Series { Id = dropped.Id, Code = "S2b", UpdatedAt = newer.AddDays(2) });
+        db.ChangeTracker.Clear();
+        await series.AddOrUpdateAsync(new Series { Id = kept.Id, Code = "S1e" });
+        db.ChangeTracker.Clear();
+        Assert.Equal(["S1e", "S2b", "S3", "S4"], (await series.GetAllAsync()).Select(s => s.Code).Order());
     }
 
     [Fact]

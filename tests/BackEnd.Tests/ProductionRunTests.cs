@@ -173,6 +173,10 @@ public class ProductionRunTests(BackEndHost host) : IClassFixture<BackEndHost>
         Assert.Equal((DocumentLineType.ByProduct, "Ovo sujo", 7m), (line.DocumentLineType, line.Product!.Name, line.Quantity));
         var allocation = Assert.Single(line.DocumentLineAllocations!);
         Assert.Equal((7m, plant.BatchCode + "-I", LotType.IndustryEggId), (allocation.Quantity, allocation.Lot!.Code, allocation.Lot.LotTypeId));
+
+        // Confirming it again corrects the quantities: the byproduct holds the new dirty count once.
+        await CallAsync(s => s.ConfirmSupplyBatchAsync(plant.RunId, plant.BatchId, plant.SupplyBatchId, 5, 9));
+        Assert.Equal(9m, Assert.Single(Assert.Single((await LoadDocumentAsync(plant.DocumentId)).DocumentLines!).DocumentLineAllocations!).Quantity);
     }
 
     [Fact]
@@ -233,6 +237,28 @@ public class ProductionRunTests(BackEndHost host) : IClassFixture<BackEndHost>
         Assert.All(eggs.DocumentLineAllocations, a => Assert.Equal(6, a.Quantity));
         product = (await LoadRunAsync(plant.RunId)).ProductionRunProducts![0];
         Assert.Equal((2m, 1m), (product.Quantity, product.ReportedQuantity));
+    }
+
+    [Fact]
+    public async Task ProducingPacks_OfAProductWithPackagingButNoBom_AddsToItsLines_AndUsesEachPackagingLineQuantity()
+    {
+        var plant = await MakePlantAsync();
+        await using (var scope = host.Scope())
+        {
+            var db = BackEndHost.Get<AppDbContext>(scope);
+            (await db.Set<ProductionRunProduct>().SingleAsync(p => p.ProductionRunId == plant.RunId)).BOMId = null;
+            (await db.Set<ProductPackaging>().Where(p => p.GTIN == plant.Gtin).SelectMany(p => p.ProductPackagingLines!).SingleAsync()).Quantity = 2;
+            await db.SaveChangesAsync();
+        }
+
+        await CallAsync(s => s.IncrementProductionRunProductQuantityByEggGraderIdAsync(plant.GraderId, plant.Gtin, false));
+        await CallAsync(s => s.IncrementProductionRunProductQuantityByEggGraderIdAsync(plant.GraderId, plant.Gtin, false));
+
+        var lines = (await LoadDocumentAsync(plant.DocumentId)).DocumentLines!;
+        Assert.Equal(2, Assert.Single(lines.Single(l => l.DocumentLineType == DocumentLineType.FinishedProduct).DocumentLineAllocations!).Quantity);
+        Assert.Equal(24, lines.Single(l => l.DocumentLineType == DocumentLineType.EggInput).Quantity);
+        var pallets = Assert.Single(lines, l => l.DocumentLineType == DocumentLineType.Component);
+        Assert.Equal(("Palete", 4m), (pallets.Product!.Name, pallets.Quantity));
     }
 
     /// <summary>Adds to the run a copy of its supply at the position given on the zone given, from a

@@ -20,6 +20,7 @@ public class RepositoryTests(BackEndHost host) : IClassFixture<BackEndHost>
         var child = await locations.AddAsync(new Location { Name = "House 1", Active = true, TypeId = farm.Id, ParentId = root.Id });
         Assert.Equal(["House 1", "Root"], (await locations.GetAllAsync(new LocationFilter { ProducesEggs = true })).Select(l => l.Name));
         Assert.Equal(["Root"], (await locations.GetAllAsync(new LocationFilter { TypeId = farm.Id, IsRoot = true })).Select(l => l.Name));
+        Assert.Equal(["House 1"], (await locations.GetAllAsync(new LocationFilter { TypeId = farm.Id, IsRoot = false })).Select(l => l.Name));
         Assert.Equal(["House 1"], (await locations.GetAllAsync(new LocationFilter { ProducesEggs = true, ExcludedIds = [root.Id!.Value] })).Select(l => l.Name));
         Assert.Equal(1, await locations.GetCountAsync("hous", new LocationFilter { ParentId = root.Id }));
         await Assert.ThrowsAsync<ArgumentException>(() => locations.GetLastUpdatedAtAsync((IEntityFilter)new LotFilter()));
@@ -93,6 +94,7 @@ public class RepositoryTests(BackEndHost host) : IClassFixture<BackEndHost>
         Assert.Equal("ana", (await users.FindByPinCodeAsync("1234"))!.Username);
         Assert.True(await users.PinCodeExistsAsync("1234", null));
         Assert.False(await users.PinCodeExistsAsync("1234", ana.Id));
+        Assert.Empty(await users.GetPaginatedAsync(1, 10, "234"));
 
         await BackEndHost.Get<IVehicleRepository>(scope).AddAsync(new Vehicle { LicensePlate = "AA-00-BB", Model = "Van" });
         Assert.Equal("Van", (await BackEndHost.Get<IVehicleRepository>(scope).FindByLicensePlateAsync("AA-00-BB"))!.Model);

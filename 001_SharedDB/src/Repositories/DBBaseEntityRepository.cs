@@ -122,7 +122,7 @@ public class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TEntity>
         if (normalized.Count == 0)
             return query;
 
-        orderCriteria = EnsureStableOrder(orderCriteria);
+        orderCriteria = EnsureStableOrder(orderCriteria?.ToList()!);
         
         IOrderedQueryable<TEntity>? orderedQuery = null;
 
@@ -594,8 +594,9 @@ public class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TEntity>
 
     public async Task<TEntity> AddOrUpdateAsync(TEntity entity)
     {
-        // Id must be set. The null-forgiving access throws when it is not.
-        var existing = await FindByIdAsync(entity.Id!.Value);
+        // Id must be set. The null-forgiving access throws when it is not. A soft-deleted row
+        // counts as existing, so it is updated rather than inserted again.
+        var existing = await _dbSet.AsNoTracking().IgnoreQueryFilters().FirstOrDefaultAsync(e => e.Id == entity.Id!.Value);
         if (existing != null)
             return await UpdateAsync(entity);
         else
@@ -604,7 +605,8 @@ public class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TEntity>
 
     public async Task<TEntity> SyncAsync(TEntity entity)
     {
-        var existing = await FindByIdAsync(entity.Id!.Value);
+        // Soft-deleted rows are looked up too, so a newer copy restores them.
+        var existing = await _dbSet.AsNoTracking().IgnoreQueryFilters().FirstOrDefaultAsync(e => e.Id == entity.Id!.Value);
         if (existing != null)
         {
             // Only a strictly newer incoming UpdatedAt overwrites. On a tie or an older value the

@@ -58,10 +58,9 @@ namespace Shared.DB.Repositories
             if (filter.CanSupplyProductionComponents != null)
                 query = query.Where(p => p.CanSupplyProductionComponents == filter.CanSupplyProductionComponents);
 
-            // Any non-null IsRoot, including false, restricts to root locations; false does not
-            // select children.
+            // True keeps the root locations, false the children.
             if (filter.IsRoot != null)
-                query = query.Where(p => p.ParentId == null);
+                query = query.Where(p => (p.ParentId == null) == filter.IsRoot);
 
             if (filter.Active != null)
                 query = query.Where(p => p.Active == filter.Active);

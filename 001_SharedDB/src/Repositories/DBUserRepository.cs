@@ -10,13 +10,12 @@ namespace Shared.DB.Repositories
     public class DBUserRepository : DBBaseEntityRepository<User>, IUserRepository
     {
         /// <summary>
-        /// The PIN is a search field, so a free-text search can match users on their PIN.
+        /// The PIN is no search field, so a free-text search never matches users on their PIN.
         /// </summary>
         protected sealed override Expression<Func<User, object>>[] SearchFields { get; init; } = [
             c => c.Username,
             c => c.Name,
-            c => c.Email,
-            c => c.PinCode
+            c => c.Email
             ];
         public DBUserRepository(AppDbContext appDbContext) : base(appDbContext) 
         {

@@ -721,6 +721,9 @@ namespace Shared.DB.Services
                         {
                             throw new ProductionRunNotFoundException("ProductionRunSupplyBatch not found.");
                         }
+                        // A batch confirmed before already booked its dirty quantity; only the
+                        // change is booked again.
+                        decimal bookedDirtyQuantity = productionRunSupplyBatch.IsConfirmed ? productionRunSupplyBatch.DirtyQuantity : 0;
                         productionRunSupplyBatch.IsConfirmed = true;
                         productionRunSupplyBatch.CrackedQuantity = crackedQuantity;
                         productionRunSupplyBatch.DirtyQuantity = dirtyQuantity;
@@ -750,7 +753,7 @@ namespace Shared.DB.Services
 
                         // Only the dirty quantity is booked as a byproduct. The cracked quantity
                         // is stored on the supply batch alone.
-                        await AllocateByproduct(dirtyProduct, productionBatchDocumentModel, productionBatchModel, productionLocation, dirtyQuantity);
+                        await AllocateByproduct(dirtyProduct, productionBatchDocumentModel, productionBatchModel, productionLocation, dirtyQuantity - bookedDirtyQuantity);
 
                         await _documentService.SaveDocumentAsync(productionBatchDocumentModel.GetEntity());
 
@@ -1201,8 +1204,7 @@ namespace Shared.DB.Services
                     DocumentLineAllocationModel documentLineAllocation =
                         eggInputComponentLine.DocumentLineAllocations
                         .FirstOrDefault(dla =>
-                            dla.Lot is not null
-                            && dla.Lot.Id == stockLevel.Lot.Id
+                            dla.LotId == stockLevel.Lot?.Id
                             && dla.ProductId == stockLevel.Product.Id
                             && dla.OriginHandlingUnitId == stockLevel.HandlingUnit?.Id
                             && dla.OriginLocationId == stockLevel.Location.Id
@@ -1369,9 +1371,9 @@ namespace Shared.DB.Services
                     GetOrCreateComponentAllocation(
                         documentLine, product, productionBatchDocument, currentProductionBatch, productionLocation, originHandlingUnit, lot, productionLot);
 
-                // Each scanned pack consumes one unit of each packaging line product, whatever
-                // that line's Quantity is. The line Quantity only feeds OrderedQuantity.
-                allocation.Quantity += 1;
+                // Each scanned pack consumes the packaging line's Quantity of its product, as
+                // OrderedQuantity counts it.
+                allocation.Quantity += productPackagingLine.Quantity;
                 documentLine.RecalculateQuantity();
             }
         }
@@ -1451,13 +1453,13 @@ namespace Shared.DB.Services
 
         private DocumentLineModel GetOrCreateFinishedProductLine(DocumentModel productionBatchDocument, Product product, BOM bom, ProductPackaging productPackaging, UOM uom)
         {
-            // A finished-product line is unique per product, BOM and packaging. bom must be
-            // non-null here, because bom.Id is read without a null check.
+            // A finished-product line is unique per product, BOM and packaging; either may be
+            // null.
             DocumentLineModel documentLine = productionBatchDocument.DocumentLines
                 .FirstOrDefault(dl =>
                     dl.DocumentLineType == DocumentLineType.FinishedProduct &&
                     dl.ProductId == product.Id &&
-                    dl.BOMId == bom.Id &&
+                    dl.BOMId == bom?.Id &&
                     dl.ProductPackagingId == productPackaging?.Id);
 
             if (documentLine == null)
