@@ -102,17 +102,16 @@ public class ApiCustomerService : ICustomerService
     public async Task<Customer> AddAsync(Customer customer)
     {
         var result = await _apiClient.Hub.Customer_AddAsync(customer);
-        // The event carries the customer that was passed in, not the hub's returned copy, so
-        // fields set by the server are not in it.
-        _entityEventStore.Raise(new EntityCreatedEvent<Customer>(customer));
+        // The event carries the hub's returned copy, with the fields that the server set.
+        _entityEventStore.Raise(new EntityCreatedEvent<Customer>(result));
         return result;
     }
 
     public async Task<Customer> UpdateAsync(Customer customer)
     {
         var result = await _apiClient.Hub.Customer_UpdateAsync(customer);
-        // As with add, the event carries the caller's instance rather than the returned result.
-        _entityEventStore.Raise(new EntityUpdatedEvent<Customer>(customer));
+        // As with add, the event carries the returned result.
+        _entityEventStore.Raise(new EntityUpdatedEvent<Customer>(result));
         return result;
     }
 
@@ -130,8 +129,9 @@ public class ApiCustomerService : ICustomerService
     public async Task<bool> DeleteAsync(Customer customer)
     {
         var result = await _apiClient.Hub.Customer_DeleteAsync(customer);
-        // The deleted event is raised even when the hub returns false.
-        _entityEventStore.Raise(new EntityDeletedEvent<Customer>(customer));
+        // The deleted event is raised only when the hub deleted the customer.
+        if (result)
+            _entityEventStore.Raise(new EntityDeletedEvent<Customer>(customer));
         return result;
     }
 

@@ -23,15 +23,14 @@ public class ApiDocumentTypeService : IDocumentTypeService
     {
         // Cache key includes includeDeleted to keep active-only and all-results lists separate.
         var key = _cache.BuildCacheKey<DocumentType>("GetAll", includes, includeDeleted);
-        // The cached list is returned directly, so callers share it and changes they make persist
-        // in the cache.
-        return await _cache.GetOrCreateAsync(key, ttl: null, factory: async _ =>
+        // The copy keeps callers from changing the cached list.
+        return (await _cache.GetOrCreateAsync(key, ttl: null, factory: async _ =>
         {
             var result = await _apiClient.Hub.DocumentType_GetAllAsync(includes, includeDeleted)
                 .ConfigureAwait(false);
             // Null becomes an empty list so the empty answer is cached too.
             return result ?? new List<DocumentType>();
-        }).ConfigureAwait(false);
+        }).ConfigureAwait(false)).ToList();
     }
 
     public async Task<List<DocumentType>> GetUpdatedSinceAsync(DateTime dateTime, string[]? includes = null, bool includeDeleted = false)
