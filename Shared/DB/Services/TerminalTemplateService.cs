@@ -101,24 +101,24 @@ public class TerminalTemplateService : DBBaseEntityService<TerminalTemplate>, IT
             .ToList();
 
         var terminalTemplateScreensToAdd = terminalTemplateScreens
-            .Where(ps => ps.Id == null)
+            .Where(screen => screen.Id == null)
             .ToList();
 
         var terminalTemplateScreensToUpdate = terminalTemplateScreens
-            .Where(ps => ps.Id != null)
+            .Where(screen => screen.Id != null)
             .ToList();
 
         // Stored screens whose Id is absent from the incoming list are deleted, including those
         // when the incoming list is empty.
         var terminalTemplateScreensToDelete = terminalTemplateScreensDB
-            .ExceptBy(terminalTemplateScreensToUpdate.Select(ps => ps.Id), cps => cps.Id)
+            .ExceptBy(terminalTemplateScreensToUpdate.Select(screen => screen.Id), screen => screen.Id)
             .ToList();
 
         // Deletions run before adds and updates, so a removed screen is gone before new rows are
         // written.
-        foreach (var poiScreen in terminalTemplateScreensToDelete)
+        foreach (var terminalTemplateScreen in terminalTemplateScreensToDelete)
         {
-            await _terminalTemplateScreenRepository.DeleteAsync(poiScreen);
+            await _terminalTemplateScreenRepository.DeleteAsync(terminalTemplateScreen);
         }
 
         foreach (var terminalTemplateScreen in terminalTemplateScreensToAdd)

@@ -309,9 +309,7 @@ public static class EfNoTrackingGraphLoader
             if (k != null) principalKeys.Add(k);
         }
 
-        // The null filter and the cast are redundant after the null check above, but they produce
-        // the plain list that Chunk expects.
-        var keyList = principalKeys.Where(v => v != null).Cast<object>().ToList();
+        var keyList = principalKeys.ToList();
 
         var dependentType = nav.TargetEntityType;
         var dependentClr = dependentType.ClrType;
@@ -439,7 +437,7 @@ public static class EfNoTrackingGraphLoader
             if (k != null) fkSet.Add(k);
         }
 
-        var fkValues = fkSet.Where(v => v != null).Cast<object>().ToList();
+        var fkValues = fkSet.ToList();
 
         // Only query missing principals
         var missing = fkValues.Where(v => !principalsByKey.ContainsKey(v)).ToList();
@@ -1033,13 +1031,13 @@ public static class EfNoTrackingGraphLoader
     private static IQueryable ApplyContains(IQueryable source, Type elementType, IProperty prop, List<object> values)
     {
         // CLR member backing the property
-        var clrType = (prop.PropertyInfo as MemberInfo) ?? prop.FieldInfo ??
+        var member = (prop.PropertyInfo as MemberInfo) ?? prop.FieldInfo ??
             throw new NotSupportedException($"Shadow property '{elementType.Name}.{prop.Name}' not supported in queries.");
 
         // Build: e => e.Prop
         var e = Expression.Parameter(elementType, "e");
 
-        Expression propExpr = clrType switch
+        Expression propExpr = member switch
         {
             PropertyInfo pi => Expression.Property(e, pi),
             FieldInfo fi => Expression.Field(e, fi),
