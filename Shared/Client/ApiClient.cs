@@ -36,7 +36,7 @@ public class ApiClient : IApiClient, IAsyncDisposable
         public static IAppHub Create(HubConnection connection)
         {
             var hub = Create<IAppHub, HubProxy>();
-            ((HubProxy)(object)hub)._connection = connection;
+            ((HubProxy)hub)._connection = connection;
             return hub;
         }
 

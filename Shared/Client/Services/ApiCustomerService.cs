@@ -19,9 +19,9 @@ public class ApiCustomerService : ICustomerService
     private readonly IApiClient _apiClient;
     private readonly IEntityEventStore _entityEventStore;
 
-    public ApiCustomerService(IApiClient apiCLient, IEntityEventStore entityEventStore)
+    public ApiCustomerService(IApiClient apiClient, IEntityEventStore entityEventStore)
     {
-        _apiClient = apiCLient;
+        _apiClient = apiClient;
         _entityEventStore = entityEventStore;
     }
 
@@ -139,7 +139,7 @@ public class ApiCustomerService : ICustomerService
     {
         var result = await _apiClient.Hub.Customer_SaveManyAsync(customers);
         // The tuple is read as created then updated; the deleted count is always zero here.
-        _entityEventStore.Raise(new EntitiesChangedEvent<Customer>(result.Item1, result.Item2, 0));
+        _entityEventStore.Raise(new EntitiesChangedEvent<Customer>(result.createdCount, result.updatedCount, 0));
         return result;
     }
 }

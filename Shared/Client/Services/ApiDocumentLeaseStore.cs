@@ -14,9 +14,9 @@ public class ApiDocumentLeaseStore : IDocumentLeaseStore
     private readonly IApiClient _apiClient;
     private readonly IEntityEventStore _entityEventStore;
 
-    public ApiDocumentLeaseStore(IApiClient apiCLient, IEntityEventStore entityEventStore)
+    public ApiDocumentLeaseStore(IApiClient apiClient, IEntityEventStore entityEventStore)
     {
-        _apiClient = apiCLient;
+        _apiClient = apiClient;
         _entityEventStore = entityEventStore;
     }
 

@@ -12,9 +12,9 @@ namespace Shared.Client.Services
     {
         private readonly IApiClient _apiClient;
 
-        public ApiDocumentLineService(IApiClient apiCLient)
+        public ApiDocumentLineService(IApiClient apiClient)
         {
-            _apiClient = apiCLient;
+            _apiClient = apiClient;
         }
 
         public async  Task<List<DocumentLine>> GetByDocumentIdAsync(Guid documentId, string[]? includes = null)

@@ -13,9 +13,9 @@ public class ApiDocumentStatusService : IDocumentStatusService
     private readonly IApiClient _apiClient;
     private readonly IServiceCache _cache;
 
-    public ApiDocumentStatusService(IApiClient apiCLient, IServiceCache cache)
+    public ApiDocumentStatusService(IApiClient apiClient, IServiceCache cache)
     {
-        _apiClient = apiCLient;
+        _apiClient = apiClient;
         _cache = cache;
     }
 

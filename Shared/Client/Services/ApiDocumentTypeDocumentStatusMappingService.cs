@@ -24,7 +24,7 @@ public class ApiDocumentTypeDocumentStatusMappingService: IDocumentTypeDocumentS
         // Lookups by id and by type use the cache key without deleted rows, so deleted mappings
         // are never found here.
         var all = await GetAllCachedAsync(includes);
-        return all.FirstOrDefault(ds => ds.Id == id);
+        return all.FirstOrDefault(mapping => mapping.Id == id);
     }
 
     public async Task<List<DocumentTypeDocumentStatusMapping>> GetAllAsync(string[]? includes = null, bool includeDeleted = false)
@@ -42,8 +42,7 @@ public class ApiDocumentTypeDocumentStatusMappingService: IDocumentTypeDocumentS
     public async Task<List<DocumentTypeDocumentStatusMapping>> GetUpdatedSinceAsync(DateTime dateTime, string[]? includes = null, bool includeDeleted = false)
     {
         // Bypasses the cache because the result depends on the given time.
-        var result = await _apiClient.Hub.DocumentTypeDocumentStatusMapping_GetUpdatedSinceAsync(dateTime, includes, includeDeleted);
-        return result;
+        return await _apiClient.Hub.DocumentTypeDocumentStatusMapping_GetUpdatedSinceAsync(dateTime, includes, includeDeleted);
     }
 
     private async Task<List<DocumentTypeDocumentStatusMapping>> GetAllCachedAsync(string[]? includes = null, bool includeDeleted = false)
