@@ -63,7 +63,7 @@ public class ProductionReplenishmentService(AppDbContext dbContext)
     }
 
     private async Task<List<ProductionReplenishmentLineModel>> GetStockLinesAsync(
-        System.Linq.Expressions.Expression<Func<StockLevel, bool>> holds,
+        System.Linq.Expressions.Expression<Func<StockLevel, bool>> stockLevelFilter,
         Guid? locationId,
         bool includeEmptyStockLevels)
     {
@@ -73,7 +73,7 @@ public class ProductionReplenishmentService(AppDbContext dbContext)
             .Include(s => s.Product)
             .Include(s => s.HandlingUnit)
             .Include(s => s.Location)
-            .Where(holds)
+            .Where(stockLevelFilter)
             .Where(s => s.LocationId == locationId && (includeEmptyStockLevels || s.Quantity > 0))
             .OrderBy(s => s.UpdatedAt)
             .ToListAsync();

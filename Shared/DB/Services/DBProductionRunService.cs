@@ -198,15 +198,15 @@ namespace Shared.DB.Services
             List<ProductionBatch> currentProductionBatches = await _productionBatchRepository.GetByProductionRunIdAsync(productionRun.Id.Value);
 
             List<ProductionBatch> recordsToAdd =
-                [.. productionBatches.Where(ps => !ps.Id.HasValue)];
+                [.. productionBatches.Where(record => !record.Id.HasValue)];
 
             List<ProductionBatch> recordsToUpdate =
-                [.. productionBatches.Where(ps => ps.Id.HasValue)];
+                [.. productionBatches.Where(record => record.Id.HasValue)];
 
             // Stored rows whose Id is absent from the incoming list are deleted. An empty or null
             // incoming list deletes every child of the run.
             var recordsToRemove = currentProductionBatches
-                .ExceptBy(recordsToUpdate.Select(ps => ps.Id), cps => cps.Id)
+                .ExceptBy(recordsToUpdate.Select(record => record.Id), record => record.Id)
                 .ToList();
 
             // Remove
@@ -275,13 +275,13 @@ namespace Shared.DB.Services
             List<ProductionRunProduct> currentProductionRunProducts = await _productionRunProductRepository.GetByProductionRunIdAsync(productionRun.Id.Value);
 
             List<ProductionRunProduct> recordsToAdd =
-                [.. productionRunProducts.Where(ps => !ps.Id.HasValue)];
+                [.. productionRunProducts.Where(record => !record.Id.HasValue)];
 
             List<ProductionRunProduct> recordsToUpdate =
-                [.. productionRunProducts.Where(ps => ps.Id.HasValue)];
+                [.. productionRunProducts.Where(record => record.Id.HasValue)];
 
             var recordsToRemove = currentProductionRunProducts
-                .ExceptBy(recordsToUpdate.Select(ps => ps.Id), cps => cps.Id)
+                .ExceptBy(recordsToUpdate.Select(record => record.Id), record => record.Id)
                 .ToList();
 
             // Remove
@@ -359,13 +359,13 @@ namespace Shared.DB.Services
             List<ProductionRunProductBatch> currentProductionRunProductBatches = await _productionRunProductBatchRepository.GetByProductionRunProductIdAsync(productionRunProduct.Id.Value);
 
             List<ProductionRunProductBatch> recordsToAdd =
-                [.. productionRunProductBatches.Where(ps => !ps.Id.HasValue)];
+                [.. productionRunProductBatches.Where(record => !record.Id.HasValue)];
 
             List<ProductionRunProductBatch> recordsToUpdate =
-                [.. productionRunProductBatches.Where(ps => ps.Id.HasValue)];
+                [.. productionRunProductBatches.Where(record => record.Id.HasValue)];
 
             var recordsToRemove = currentProductionRunProductBatches
-                .ExceptBy(recordsToUpdate.Select(ps => ps.Id), cps => cps.Id)
+                .ExceptBy(recordsToUpdate.Select(record => record.Id), record => record.Id)
                 .ToList();
 
             // Remove
@@ -415,13 +415,13 @@ namespace Shared.DB.Services
             List<ProductionRunSupply> currentProductionRunSupplies = await _productionRunSupplyRepository.GetByProductionRunIdAsync(productionRun.Id.Value);
 
             List<ProductionRunSupply> recordsToAdd =
-                [.. productionRunSupplies.Where(ps => !ps.Id.HasValue)];
+                [.. productionRunSupplies.Where(record => !record.Id.HasValue)];
 
             List<ProductionRunSupply> recordsToUpdate =
-                [.. productionRunSupplies.Where(ps => ps.Id.HasValue)];
+                [.. productionRunSupplies.Where(record => record.Id.HasValue)];
 
             var recordsToRemove = currentProductionRunSupplies
-                .ExceptBy(recordsToUpdate.Select(ps => ps.Id), cps => cps.Id)
+                .ExceptBy(recordsToUpdate.Select(record => record.Id), record => record.Id)
                 .ToList();
 
             // Remove
@@ -500,13 +500,13 @@ namespace Shared.DB.Services
             List<ProductionRunSupplyBatch> currentProductionRunSupplyBatches = await _productionRunSupplyBatchRepository.GetByProductionRunSupplyIdAsync(productionRunSupply.Id.Value);
 
             List<ProductionRunSupplyBatch> recordsToAdd =
-                [.. productionRunSupplyBatches.Where(ps => !ps.Id.HasValue)];
+                [.. productionRunSupplyBatches.Where(record => !record.Id.HasValue)];
 
             List<ProductionRunSupplyBatch> recordsToUpdate =
-                [.. productionRunSupplyBatches.Where(ps => ps.Id.HasValue)];
+                [.. productionRunSupplyBatches.Where(record => record.Id.HasValue)];
 
             var recordsToRemove = currentProductionRunSupplyBatches
-                .ExceptBy(recordsToUpdate.Select(ps => ps.Id), cps => cps.Id)
+                .ExceptBy(recordsToUpdate.Select(record => record.Id), record => record.Id)
                 .ToList();
 
             // Remove
@@ -886,10 +886,10 @@ namespace Shared.DB.Services
                         // factors default to 1 when missing.
                         decimal componentQuantity = bomFreshEggQuantity * packagingQuantity;
 
-                        // Load replenishments (now includes HandlingUnit & Lot inside each line StockLevel)
+                        // Load replenishments (each line's StockLevel carries its HandlingUnit and Lot)
                         List<ProductionReplenishmentModel> replenishments =
                             await _productionReplenishmentService.CalculateReplenishmentsAsync(
-                                new ProductionRunModel(productionRun),
+                                productionRunModel,
                                 productionRunProduct.Id, false);
 
                         // The finished lot must exist before inputs and materials are allocated,
@@ -957,8 +957,8 @@ namespace Shared.DB.Services
         private async Task<ProductionRun> GetUnfinishedProductionRunAsync(Guid eggGraderId)
         {
             ProductionRun productionRun = await FindUnfinishedByEggGraderIdAsync(eggGraderId, ProductionRunUtil.Includes);
-            // A null result fails this type test and is reported as not found.
-            if (productionRun is not ProductionRun)
+            // A null result is reported as not found.
+            if (productionRun is null)
             {
                 throw new ProductionRunNotFoundException("ProductionRun not found.");
             }
@@ -969,12 +969,12 @@ namespace Shared.DB.Services
         private async Task<DocumentModel> GetProductionBatchDocumentAsync(ProductionBatchModel currentProductionBatch)
         {
             // A batch without a document Id is treated the same as a missing document.
-            if (currentProductionBatch.ProductionBatchDocumentId is not Guid guid)
+            if (currentProductionBatch.ProductionBatchDocumentId is not Guid productionBatchDocumentId)
             {
                 throw new ProductionBatchDocumentNotFoundException();
             }
 
-            Document productionBatchDocument = await _documentService.FindByIdAsync(guid, DocumentUtil.DocumentLPIncludes);
+            Document productionBatchDocument = await _documentService.FindByIdAsync(productionBatchDocumentId, DocumentUtil.DocumentLPIncludes);
 
             if (productionBatchDocument == null)
             {
@@ -1497,7 +1497,7 @@ namespace Shared.DB.Services
                 Lot lot = null;
                 LotFilter lotFilter = new()
                 {
-                    LotTypeId = Data.Entities.LotType.FinishedProductId,
+                    LotTypeId = LotType.FinishedProductId,
                     ProductId = product.Id,
                     PackingCenterLocationId = productionBatch.PackingCenterLocation.Id,
                     ProductionDate = document.Date,
@@ -1529,12 +1529,12 @@ namespace Shared.DB.Services
                         {
                             Code = productionBatch.TradeLotCode,
                             ProductionDate = document.Date,
-                            EggProducerTypeCode = default
+                            EggProducerTypeCode = null
                         };
                         tradeLot = await _tradeLotService.SaveAsync(tradeLot);
                     }
 
-                    Data.Entities.LotType lotType = await _lotTypeService.FindByIdAsync(Data.Entities.LotType.FinishedProductId);
+                    LotType lotType = await _lotTypeService.FindByIdAsync(LotType.FinishedProductId);
 
                     lot = new Lot
                     {
@@ -1593,11 +1593,11 @@ namespace Shared.DB.Services
             }
 
 
-            DocumentLineModel byproductProductLine = GetOrCreateByproductLine(document, product);
-            DocumentLineAllocationModel byproductAllocation = await GetOrCreateByproductAllocation(byproductProductLine, product, document, productionBatch, productionLocation);
+            DocumentLineModel byproductLine = GetOrCreateByproductLine(document, product);
+            DocumentLineAllocationModel byproductAllocation = await GetOrCreateByproductAllocation(byproductLine, product, document, productionBatch, productionLocation);
             byproductAllocation.Quantity += quantity;
 
-            byproductProductLine.RecalculateQuantity();
+            byproductLine.RecalculateQuantity();
 
             return byproductAllocation.Lot;
         }
@@ -1644,7 +1644,7 @@ namespace Shared.DB.Services
                 Lot lot = null;
                 LotFilter lotFilter = new()
                 {
-                    LotTypeId = Data.Entities.LotType.IndustryEggId,
+                    LotTypeId = LotType.IndustryEggId,
                     ProductId = product.Id,
                     PackingCenterLocationId = productionBatch.PackingCenterLocation.Id,
                     ProductionDate = productionBatch.ProductionDate,
@@ -1674,12 +1674,12 @@ namespace Shared.DB.Services
                         {
                             Code = productionBatch.TradeLotCode,
                             ProductionDate = productionBatch.ProductionDate,
-                            EggProducerTypeCode = default
+                            EggProducerTypeCode = null
                         };
                         tradeLot = await _tradeLotService.SaveAsync(tradeLot);
                     }
 
-                    Data.Entities.LotType lotType = await _lotTypeService.FindByIdAsync(Data.Entities.LotType.IndustryEggId);
+                    LotType lotType = await _lotTypeService.FindByIdAsync(LotType.IndustryEggId);
                     if (lotType == null)
                     {
                         throw new Exception("Industry Lot Type not found.");
