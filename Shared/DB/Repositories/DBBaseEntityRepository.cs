@@ -218,9 +218,7 @@ public class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TEntity>
     private LambdaExpression ToTypedKeySelector(Expression<Func<TEntity, object>> selector)
     {
         var param = selector.Parameters[0];
-        var body = selector.Body;
-
-        body = RemoveConvert(body);
+        var body = RemoveConvert(selector.Body);
 
         return Expression.Lambda(
             typeof(Func<,>).MakeGenericType(typeof(TEntity), body.Type),
@@ -368,7 +366,6 @@ public class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TEntity>
         // list.
         var result = await query.ToListAsync();
 
-        // ✔ correct place for navigation loading
         if (includes != null)
         {
             await EfNoTrackingGraphLoader.LoadAsync(
@@ -1202,8 +1199,6 @@ public class DBBaseEntityRepository<TEntity> : IBaseEntityRepository<TEntity>
     
     private Expression ReplaceParameter(Expression expression, ParameterExpression newParameter)
     {
-        var visitor = new ParameterReplacerVisitor(newParameter);
-
-        return visitor.Visit(expression);
+        return new ParameterReplacerVisitor(newParameter).Visit(expression);
     }
 }

@@ -25,7 +25,7 @@ namespace Shared.DB.Repositories
             // Paging depends on a stable order, so both list methods sort by Name.
             DefaultOrder =
             [
-                new OrderCriterion<Carrier>(c => c.Name, Shared.Data.Common.SortDirection.Ascending),
+                new OrderCriterion<Carrier>(c => c.Name, SortDirection.Asc),
             ];
         }
 

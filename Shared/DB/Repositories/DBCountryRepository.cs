@@ -25,7 +25,7 @@ namespace Shared.DB.Repositories
 
             DefaultOrder =
             [
-                new OrderCriterion<Country>(c => c.Name, Shared.Data.Common.SortDirection.Ascending),
+                new OrderCriterion<Country>(c => c.Name, SortDirection.Asc),
             ];
         }
 

@@ -23,7 +23,7 @@ namespace Shared.DB.Repositories
 
             DefaultOrder =
             [
-                new OrderCriterion<Customer>(c => c.Name, SortDirection.Ascending),
+                new OrderCriterion<Customer>(c => c.Name, SortDirection.Asc),
             ];
         }
 

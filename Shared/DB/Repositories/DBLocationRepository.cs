@@ -23,7 +23,7 @@ namespace Shared.DB.Repositories
 
             DefaultOrder =
             [
-                new OrderCriterion<Location>(l => l.Name, SortDirection.Ascending)
+                new OrderCriterion<Location>(l => l.Name, SortDirection.Asc)
             ];
         }
 

@@ -20,7 +20,7 @@ namespace Shared.DB.Repositories
 
             DefaultOrder =
             [
-                new(c => c.Name, Data.Common.SortDirection.Asc)
+                new(c => c.Name, SortDirection.Asc)
             ];
         }
 

@@ -3,6 +3,5 @@ namespace Shared.Data.Common;
 public enum SortDirection
 {
     Asc,
-    Desc,
-    Ascending = Asc
+    Desc
 }
